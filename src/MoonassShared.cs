@@ -4,6 +4,18 @@ using UnityEngine;
 
 namespace Zenvidex
 {
+    // The numbers are stored in the chain text: keep the order.
+    public enum CellKind { None, Chest, Station, Bush, Field }
+
+    public enum CellCond { None, Has, More, Less, Space }
+
+    /// <summary>One destination of a task, with the item it carries there ("" = any).</summary>
+    public struct ChainRoute
+    {
+        public string Item;
+        public ChainCell Dst;
+    }
+
     /// <summary>One point of a chain: a chest, station or bush (or an area around it) with its condition and item filters.</summary>
     public struct ChainCell
     {
@@ -17,6 +29,17 @@ namespace Zenvidex
         public float Radius;
         public string Items;
         public string Not;
+        // The zone is a square along the world axes; Radius is half its side.
+        public bool Square;
+
+        /// <summary>The radius of the sphere that holds the zone.</summary>
+        public float Reach => Square ? Radius * 1.41421356f : Radius;
+
+        public bool Contains(Vector3 p, float margin)
+        {
+            float dx = p.x - Pos.x, dz = p.z - Pos.z, r = Radius + margin;
+            return Square ? Mathf.Abs(dx) <= r && Mathf.Abs(dz) <= r : dx * dx + dz * dz <= r * r;
+        }
 
         /// <summary>
         /// A point at exactly the world origin counts as unset, whatever its kind.
@@ -58,16 +81,16 @@ namespace Zenvidex
             // Field order must match the token indexes in TryParseCell. Coordinates keep two
             // decimals and the radius one, so 1.006 is saved as 1.01 and 2.46 as 2.5.
             return string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                "{0} {1} {2:0.##} {3:0.##} {4:0.##} {5} {6} {7} {8} {9:0.#} {10} {11}",
+                "{0} {1} {2:0.##} {3:0.##} {4:0.##} {5} {6} {7} {8} {9:0.#} {10} {11} {12}",
                 (int)c.Kind, c.Source ? "s" : "d", c.Pos.x, c.Pos.y, c.Pos.z,
                 (int)c.Cond, Dash(c.Item), c.Count, string.IsNullOrEmpty(c.Id) ? "-" : c.Id, c.Radius,
-                Dash(c.Items), Dash(c.Not));
+                Dash(c.Items), Dash(c.Not), c.Square ? "q" : "c");
         }
 
         /// <summary>
         /// Parses one point. At least 8 tokens are required (kind, source/destination, coordinates, condition,
         /// item, count); 9th -- identifier ("-" = none), 10th -- area radius,
-        /// 11th and 12th -- allowed and forbidden items ("-" = none).
+        /// 11th and 12th -- allowed and forbidden items ("-" = none), 13th -- zone shape ("q" = square, else circle).
         /// </summary>
         public static bool TryParseCell(string s, out ChainCell cell)
         {
@@ -77,7 +100,7 @@ namespace Zenvidex
             // Runs of spaces collapse, so extra spacing is harmless.
             string[] p = s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (p.Length < 8) return false;
-            if (!int.TryParse(p[0], out int kindNum) || kindNum < 0 || kindNum > 3) return false;
+            if (!int.TryParse(p[0], out int kindNum) || kindNum < 0 || kindNum > 4) return false;
             if (!F(p[2], out float x) || !F(p[3], out float y) || !F(p[4], out float z)) return false;
             if (!int.TryParse(p[5], out int condNum) || condNum < 0 || condNum > 4) return false;
             // An unreadable count falls back to 10. Any count is then clamped to 0..9999.
@@ -92,6 +115,7 @@ namespace Zenvidex
                 Count = Mathf.Clamp(cnt, 0, 9999), Id = (p.Length > 8 && p[8] != "-") ? p[8] : "",
                 Radius = Mathf.Clamp(rad, 0f, 100f),
                 Items = p.Length > 10 ? Undash(p[10]) : "", Not = p.Length > 11 ? Undash(p[11]) : "",
+                Square = p.Length > 12 && p[12] == "q",
             };
             return true;
         }
@@ -228,6 +252,7 @@ namespace Zenvidex
                 case CellKind.Chest: return plural ? L.T("Chests", "Сундуки") : L.T("Chest", "Сундук");
                 case CellKind.Station: return plural ? L.T("Stations", "Станки") : L.T("Station", "Станок");
                 case CellKind.Bush: return plural ? L.T("Bushes", "Кусты") : L.T("Bush", "Куст");
+                case CellKind.Field: return L.T("Planting field", "Посадка (поле)");
                 default: return "?";
             }
         }

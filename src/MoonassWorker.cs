@@ -4208,7 +4208,7 @@ namespace Zenvidex
             Go(dt, home, 3f);
         }
 
-        public void Say(MoonassPhrase phrase)
+        internal void Say(MoonassPhrase phrase)
         {
             if (_nview == null || !_nview.IsValid())
             {
