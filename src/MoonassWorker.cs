@@ -4761,4 +4761,28 @@ namespace Zenvidex
             return best;
         }
     }
+
+    // The game runs its creature AI's update each frame on the owner: a worker runs its Tick instead.
+    [HarmonyLib.HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
+    internal static class WorkerTickPatch
+    {
+        static bool Prefix(MonsterAI __instance, float dt)
+        {
+            MoonassWorker w = __instance.GetComponent<MoonassWorker>();
+            if (w == null) { return true; }
+            w.Tick(dt);
+            return false;
+        }
+    }
+
+    // The hover text of a worker is its status line.
+    [HarmonyLib.HarmonyPatch(typeof(Character), "GetHoverText")]
+    internal static class WorkerHoverPatch
+    {
+        static void Postfix(Character __instance, ref string __result)
+        {
+            MoonassWorker w = __instance.GetComponent<MoonassWorker>();
+            if (w != null) { __result = w.StatusText(); }
+        }
+    }
 }
