@@ -76,7 +76,7 @@ namespace ZenvidexHost
         private static void Hover(Player p) {
             GameObject go = p.GetHoverObject();
             Hoverable h = go != null ? go.GetComponentInParent<Hoverable>() : null;
-            Say(go == null ? "Nothing under the aim" : h == null ? "Aim: " + Name(go.transform.root.gameObject) : "Hover: " + h.GetHoverText());
+            Say(go == null ? "Nothing under the aim" : h == null ? "Aim: " + Name(go.transform.root.gameObject) : "Hover: " + Localization.instance.Localize(h.GetHoverText()));
         }
 
         private static string Items(Inventory inv) =>
@@ -95,7 +95,7 @@ namespace ZenvidexHost
                 if (go.GetComponent<ItemDrop>() is ItemDrop d) s += ": x" + d.m_itemData.m_stack;
                 if (go.GetComponent<Pickable>() is Pickable pk && v.GetZDO() is ZDO pz) s += pz.GetBool("picked", false) ? ": picked" : ": ready";
                 if (go.GetComponent<MoonassWorker>() != null || go.GetComponent<MoonassHouse>() != null)
-                    s += ": " + go.GetComponent<Hoverable>()?.GetHoverText().Replace("\n", " | ");
+                    s += ": " + Localization.instance.Localize(go.GetComponent<Hoverable>()?.GetHoverText()).Replace("\n", " | ");
                 Say(s);
             }
         }

@@ -14,7 +14,7 @@ public interface Interactable {
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
-public class Character : MonoBehaviour {
+public class Character : MonoBehaviour, Hoverable {
     public enum Faction {
         Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
         MistlandsMonsters, Dverger, PlayerSpawned
@@ -30,6 +30,11 @@ public class Character : MonoBehaviour {
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public virtual bool IsDead() => m_health <= 0f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => GetHoverName();
+
+    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
 
     // Gravity, plainly: a character above the ground lands on it.
     protected virtual void FixedUpdate() {
