@@ -24,7 +24,7 @@ namespace ZenvidexHost
             bool shift = a.Length > 1 && a[a.Length - 1] == "shift";
             switch (a[0]) {
                 case "wait": Program.Frames(F(a[1])); return;
-                case "place": Say(GameWorld.Place(a[1], Ground(a[2], a[3]), true) != null ? "Placed " + a[1] : "Unknown prefab " + a[1]); break;
+                case "place": Say(GameWorld.Place(a[1], Ground(a[2], a[3]), a.Length < 5 || a[4] != "other") != null ? "Placed " + a[1] : "Unknown prefab " + a[1]); break;
                 case "store": Say(Near<Container>(Ground(a[1], a[2]), 2f)?.GetInventory().AddItem(a[3], int.Parse(a[4])) == true ? "Stored" : "No room or no chest there"); break;
                 case "give": Say(p.GetInventory().AddItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1) ? "Given " + a[1] : "Could not give " + a[1]); break;
                 case "craft": p.Craft(a[1], out string msg); Say(msg); break;
@@ -35,14 +35,27 @@ namespace ZenvidexHost
                 case "click":
                     Hold(shift);
                     ZInput.Press(a[1] == "right" ? "Block" : a[1] == "middle" ? "SecondaryAttack" : "Attack");
-                    break;
+                    int swings = p.m_attackCount;
+                    Program.Frames(0.1f);
+                    if (p.m_attackCount > swings) Say("The player attacks");
+                    return;
                 case "key": Hold(shift); ZInput.Press(a[1]); break;
-                case "wheel": Hold(shift); ZInput.Scroll(F(a[1])); Engine.Frame(Program.FrameTime); return;
+                case "wheel":
+                    Hold(shift); ZInput.Scroll(F(a[1])); Engine.Frame(Program.FrameTime);
+                    Say(string.Format(Inv, "Camera distance {0:0.##} m", GameCamera.instance.m_distance));
+                    return;
                 case "cultivate": Heightmap.Cultivate(Ground(a[1], a[2]), F(a[3])); break;
                 case "hover": Hover(p); break;
                 case "look": Look(p, a.Length > 1 ? F(a[1]) : 20f); break;
                 case "ui": Ui(); break;
-                case "press": Press(string.Join(" ", a.Skip(1).Take(a.Length - (a[a.Length - 1] == "right" ? 2 : 1))), a[a.Length - 1] == "right"); break;
+                case "press": {
+                    // press LABEL [#N] [right]: #N = the N-th control with that label, in the order `ui` prints them.
+                    bool right = a[a.Length - 1] == "right";
+                    int end = a.Length - (right ? 1 : 0), nth = 1;
+                    if (end > 2 && a[end - 1].StartsWith("#") && int.TryParse(a[end - 1].Substring(1), out nth)) end--; else nth = 1;
+                    Press(string.Join(" ", a.Skip(1).Take(end - 1)), right, nth);
+                    break;
+                }
                 case "choose": Choose(int.Parse(a[1]), string.Join(" ", a.Skip(2))); break;
                 case "type": Type(int.Parse(a[1]), string.Join(" ", a.Skip(2))); break;
                 case "point": Point(string.Join(" ", a.Skip(1))); break;
@@ -85,10 +98,12 @@ namespace ZenvidexHost
         // What stands near the player: each object with its contents, items on the ground, workers and houses.
         private static void Look(Player p, float r) {
             Vector3 me = p.transform.position;
+            Say("Player at " + P(me) + ": [" + Items(p.GetInventory()) + "]");
             foreach (ZNetView v in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
                          .Where(v => v.gameObject != p.gameObject && Flat(v.transform.position, me) <= r).OrderBy(v => Flat(v.transform.position, me))) {
                 GameObject go = v.gameObject;
                 string s = Name(go) + " at " + P(go.transform.position);
+                if (Mathf.Abs(go.transform.localScale.x - 1f) > 0.001f) s += string.Format(Inv, " scale {0:0.##}", go.transform.localScale.x);
                 if (go.GetComponent<Container>() is Container c) s += ": [" + Items(c.GetInventory()) + "]";
                 if (go.GetComponent<Smelter>() is Smelter sm && v.GetZDO() is ZDO z)
                     s += string.Format(Inv, ": fuel {0:0.#}, queued {1}", z.GetFloat("fuel", 0f), z.GetInt("queued", 0));
@@ -98,6 +113,8 @@ namespace ZenvidexHost
                     s += ": " + Localization.instance.Localize(go.GetComponent<Hoverable>()?.GetHoverText()).Replace("\n", " | ");
                 Say(s);
             }
+            var drawn = UnityEngine.Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None);
+            Say("Drawn on the ground: rings " + drawn.Count(l => l.loop) + ", lines " + drawn.Count(l => !l.loop));
         }
 
         // ---- the open window ----
@@ -106,7 +123,12 @@ namespace ZenvidexHost
             return root == null ? Enumerable.Empty<GameObject>() : root.GetComponentsInChildren<Transform>().Select(t => t.gameObject).Where(g => g != root);
         }
         private static List<T> All<T>() where T : Component => Window().Select(g => g.GetComponent<T>()).Where(c => c != null && c.GetComponentInParent<Dropdown>() == null || c is Dropdown).ToList();
-        private static string Label(GameObject go) => go.GetComponentInChildren<Text>()?.text ?? "";
+        // A "<" turned a quarter round is what the player sees as an up (^) or down (v) arrow.
+        private static string Label(GameObject go) {
+            Text t = go.GetComponentInChildren<Text>();
+            float z = t != null ? t.transform.localEulerAngles.z : 0f;
+            return t == null ? "" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 270f)) < 1f ? "^" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 90f)) < 1f ? "v" : t.text;
+        }
 
         private static void Ui() {
             var drops = All<Dropdown>();
@@ -124,12 +146,12 @@ namespace ZenvidexHost
             }
         }
 
-        private static GameObject Control(string label) =>
-            Window().FirstOrDefault(g => (g.GetComponent<Button>() != null || g.GetComponent<Dropdown.DropdownItem>() != null) && Label(g) == label)
-            ?? Window().FirstOrDefault(g => g.GetComponent<Text>() is Text t && t.text == label);
+        private static GameObject Control(string label, int nth = 1) =>
+            Window().Where(g => (g.GetComponent<Button>() != null || g.GetComponent<Dropdown.DropdownItem>() != null) && Label(g) == label).Skip(nth - 1).FirstOrDefault()
+            ?? Window().Where(g => g.GetComponent<Text>() is Text t && t.text == label).Skip(nth - 1).FirstOrDefault();
 
-        private static void Press(string label, bool right) {
-            GameObject go = Control(label);
+        private static void Press(string label, bool right, int nth) {
+            GameObject go = Control(label, nth);
             if (go == null) { Say("No control " + label); return; }
             Pointer.Click(go, right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left);
         }

@@ -1207,9 +1207,8 @@ namespace Zenvidex {
                 // Example: with three destinations the rows sit at -295, -345 and -395, and the
                 // check row at -450.
                 float y = -295f - k * 50f;
-                string itemText = string.IsNullOrEmpty(row2.Item)
-                    ? (haveSpecific ? L.T("Everything else", "Всё остальное") : L.T("Any item", "Любой предмет"))
-                    : MoonassChain.ItemLabel(row2.Item);
+                // the text of the dropdown's "any" entry (the route's own item is an entry of its own)
+                string itemText = haveSpecific ? L.T("Everything else", "Всё остальное") : L.T("Any item", "Любой предмет");
                 AddRouteItemDropdown(gm, t, rk, itemText, new Vector2(ColLabelX, y));
                 AddModeDropdown(gm, rr, y);
                 _objTexts[rr.Code] = AddButton(gm, ObjectText(row2.Dst, p), new Vector2(ColObjX, y), ColObjW, RowH,

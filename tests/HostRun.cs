@@ -7,7 +7,10 @@ namespace Zenvidex.Tests
     /// <summary>Starts the host as a player does (`dotnet run --project host`), types the lines, returns what it printed.</summary>
     public static class HostRun
     {
-        public static string Run(params string[] lines) {
+        public static string Run(params string[] lines) => RunWithSettings(out _, lines);
+
+        /// <summary>Also gives the settings file as the host left it.</summary>
+        public static string RunWithSettings(out string settings, params string[] lines) {
             string config = Path.Combine(Path.GetTempPath(), "zenvidex-tests", Guid.NewGuid().ToString("N"));
             var psi = new ProcessStartInfo("dotnet") {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
@@ -21,6 +24,7 @@ namespace Zenvidex.Tests
             p.StandardInput.WriteLine("quit");
             p.StandardInput.Close();
             if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("the host did not stop"); }
+            settings = File.ReadAllText(Path.Combine(config, "quadalix.zenvidex.cfg"));
             Directory.Delete(config, true);
             return output.Result + err.Result;
         }

@@ -159,6 +159,11 @@ public static class GameWorld {
         box.m_width = 5;
         box.m_height = 4;
 
+        GameObject personal = Building("piece_chest_private", "$piece_chestprivate", "Personal chest", "piece", new Vector3(1f, 0.8f, 0.6f)).gameObject;
+        var pbox = personal.AddComponent<Container>();
+        pbox.m_name = "$piece_chestprivate";
+        pbox.m_privacy = Container.PrivacySetting.Private;
+
         GameObject smelter = Building("smelter", "$piece_smelter", "Smelter", "piece", new Vector3(1.5f, 2.5f, 1.5f)).gameObject;
         var sm = smelter.AddComponent<Smelter>();
         sm.m_name = "$piece_smelter";
