@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
@@ -25,13 +26,14 @@ namespace ZenvidexHost
             switch (a[0]) {
                 case "wait": Program.Frames(F(a[1])); return;
                 case "place": Say(GameWorld.Place(a[1], Ground(a[2], a[3]), a.Length < 5 || a[4] != "other") != null ? "Placed " + a[1] : "Unknown prefab " + a[1]); break;
+                case "remove": Remove(Ground(a[1], a[2])); break;
                 case "store": Say(Near<Container>(Ground(a[1], a[2]), 2f)?.GetInventory().AddItem(a[3], int.Parse(a[4])) == true ? "Stored" : "No room or no chest there"); break;
                 case "give": Say(p.GetInventory().AddItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1) ? "Given " + a[1] : "Could not give " + a[1]); break;
                 case "craft": p.Craft(a[1], out string msg); Say(msg); break;
                 case "equip": Say(p.EquipItem(Item(p, a[1])) ? "Equipped " + a[1] : "Cannot equip " + a[1]); break;
                 case "use": Say(p.UseItemOn(p.GetHoverObject(), Item(p, a[1])) ? "Used " + a[1] : "Nothing took " + a[1]); break;
                 case "goto": p.transform.position = Ground(a[1], a[2]); GameCamera.instance.Follow(); break;
-                case "aim": GameCamera.instance.Aim(Ground(a[1], a[2]) + Vector3.up * 0.5f); break;
+                case "aim": GameCamera.instance.Aim((a.Length == 2 ? Nearest(p, a[1]) : Ground(a[1], a[2])) + Vector3.up * 0.5f); break;
                 case "click":
                     Hold(shift);
                     ZInput.Press(a[1] == "right" ? "Block" : a[1] == "middle" ? "SecondaryAttack" : "Attack");
@@ -77,12 +79,24 @@ namespace ZenvidexHost
             return v;
         }
 
+        // The hammer's remove: the building piece standing there is taken down.
+        private static void Remove(Vector3 at) {
+            Piece pc = Near<Piece>(at, 1f);
+            Say(pc != null ? "Removed " + Name(pc.gameObject) : "No piece there");
+            if (pc != null) ZNetScene.instance.Destroy(pc.gameObject);
+        }
+
         private static ItemDrop.ItemData Item(Player p, string prefab) =>
             p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
 
         private static T Near<T>(Vector3 at, float r) where T : Component =>
             UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => Flat(c.transform.position, at) <= r)
                 .OrderBy(c => Flat(c.transform.position, at)).FirstOrDefault();
+
+        // aim PREFAB: the nearest object of that prefab.
+        private static Vector3 Nearest(Player p, string prefab) =>
+            UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => Name(v.gameObject) == prefab)
+                .OrderBy(v => Flat(v.transform.position, p.transform.position)).First().transform.position;
 
         private static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
@@ -127,8 +141,11 @@ namespace ZenvidexHost
         private static string Label(GameObject go) {
             Text t = go.GetComponentInChildren<Text>();
             float z = t != null ? t.transform.localEulerAngles.z : 0f;
-            return t == null ? "" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 270f)) < 1f ? "^" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 90f)) < 1f ? "v" : t.text;
+            return t == null ? "" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 270f)) < 1f ? "^" : t.text == "<" && Mathf.Abs(Mathf.DeltaAngle(z, 90f)) < 1f ? "v" : Shown(t.text);
         }
+
+        // Text as drawn: Unity's rich-text tags (<b>, <i>, <size=..>, <color=..>) style it and are not shown.
+        private static string Shown(string s) => Regex.Replace(s ?? "", "</?(b|i|size|color)(=[^>]*)?>", "");
 
         private static void Ui() {
             var drops = All<Dropdown>();
@@ -137,18 +154,18 @@ namespace ZenvidexHost
                 if (go.GetComponent<Button>() is Button b && go.GetComponentInParent<Dropdown>() == null)
                     Say("[" + Label(go) + "]" + (b.interactable ? "" : " (off)"));
                 else if (go.GetComponent<Dropdown>() is Dropdown d)
-                    Say("dropdown " + (drops.IndexOf(d) + 1) + ": " + string.Join(" | ", d.options.Select((o, i) => i == d.value ? "(" + o.text + ")" : o.text)));
+                    Say("dropdown " + (drops.IndexOf(d) + 1) + ": " + string.Join(" | ", d.options.Select((o, i) => i == d.value ? "(" + Shown(o.text) + ")" : Shown(o.text))));
                 else if (go.GetComponent<InputField>() is InputField f)
                     Say("field " + (fields.IndexOf(f) + 1) + ": " + f.text);
                 else if (go.GetComponent<Text>() is Text t && t.isActiveAndEnabled && go.GetComponentInParent<Button>() == null
                          && go.GetComponentInParent<Dropdown>() == null && go.GetComponentInParent<InputField>() == null && t.text != "")
-                    Say(t.text);
+                    Say(Shown(t.text));
             }
         }
 
         private static GameObject Control(string label, int nth = 1) =>
             Window().Where(g => (g.GetComponent<Button>() != null || g.GetComponent<Dropdown.DropdownItem>() != null) && Label(g) == label).Skip(nth - 1).FirstOrDefault()
-            ?? Window().Where(g => g.GetComponent<Text>() is Text t && t.text == label).Skip(nth - 1).FirstOrDefault();
+            ?? Window().Where(g => g.GetComponent<Text>() is Text t && Shown(t.text) == label).Skip(nth - 1).FirstOrDefault();
 
         private static void Press(string label, bool right, int nth) {
             GameObject go = Control(label, nth);
@@ -158,14 +175,14 @@ namespace ZenvidexHost
 
         private static void Point(string label) {
             if (_pointed != null) Pointer.Exit(_pointed);
-            _pointed = Control(label) ?? Window().FirstOrDefault(g => g.GetComponent<Dropdown>() is Dropdown d && d.captionText?.text == label);
+            _pointed = Control(label) ?? Window().FirstOrDefault(g => g.GetComponent<Dropdown>() is Dropdown d && Shown(d.captionText?.text) == label);
             if (_pointed != null) Pointer.Enter(_pointed); else Say("No control " + label);
         }
 
         private static void Choose(int n, string option) {
             var drops = All<Dropdown>();
             if (n < 1 || n > drops.Count) { Say("No dropdown " + n); return; }
-            int i = drops[n - 1].options.FindIndex(o => o.text == option);
+            int i = drops[n - 1].options.FindIndex(o => Shown(o.text) == option);
             if (i < 0) Say("No option " + option); else drops[n - 1].value = i;
         }
 

@@ -1,0 +1,68 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Zenvidex.Tests
+{
+    // Jobs E1–E7: a worker's held item, hand models, names, speech, removal, status and scale.
+    public class WorkerTests
+    {
+        private static readonly string[] Wand = { "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand", "equip MoonassWand" };
+
+        [Fact]
+        public void HeldItemIsTakenShownAndGivenBack() {
+            string o = HostRun.Run("moonass_spawn", "wait 0.5", "give Thistle 2", "aim 0 2", "use Thistle", "look", "hover",
+                "use Thistle", "key Use shift", "look");
+            Assert.Contains("Moonass took Thistle", o);
+            Assert.Contains("Player at 0 0: [Thistle x1]", o);
+            // The hover text is the worker's status line (the hover join).
+            Assert.Matches(@"Hover: \w+: waits for a task\nChain: none\nIn hand: Thistle", o);
+            Assert.Contains("The Moonass already has an item. Shift+E: take it back.", o);
+            Assert.Contains("You took Thistle", o);
+            Assert.Contains("Player at 0 0: [Thistle x2]", o);
+        }
+
+        [Fact]
+        public void HeldItemHangsUnderTheRightHandWithItsLight() {
+            string o = HostRun.Run("moonass_spawn", "wait 0.5", "give Resin 1", "aim 0 2", "use Resin", "wait 0.3", "moonass_hands");
+            Assert.Contains("RightHand/MoonassHeld_Resin/grip/attach", o);
+            Assert.DoesNotContain("MoonassGlow", o);
+            o = HostRun.Run("moonass_spawn", "wait 0.5", "give Thistle 1", "aim 0 2", "use Thistle", "wait 0.3", "moonass_hands");
+            Assert.Contains("MoonassGlow", o);
+        }
+
+        [Fact]
+        public void EachWorkerGetsItsOwnName() {
+            string o = HostRun.Run("moonass_spawn", "moonass_spawn", "moonass_spawn karlan", "wait 0.5", "look");
+            string[] names = Regex.Matches(o, @"(?:Moonass|Karlan) got a name: (\w+)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(3, names.Length);
+            Assert.Equal(3, names.Distinct().Count());
+        }
+
+        [Fact]
+        public void SummonedWorkerSpeaksAndRecalledOneLeavesItsItemInTheHouse() {
+            string o = HostRun.Run(Wand.Concat(new[] { "place MoonassHouse 0 6", "aim 0 6", "click left", "wait 0.5", "give Thistle 1",
+                "aim Moonass", "use Thistle", "aim 0 6", "click right", "hover" }).ToArray());
+            Assert.Matches(@"\nMoonass: (Me here, master|Me wake up|Me ready to work)\n", o);
+            Assert.Contains("went back into the house (0/6)", o);
+            Assert.Contains("Lost items: 1", o);
+        }
+
+        [Fact]
+        public void ScaleSettingsResizeWorkersAtOnce() {
+            string o = HostRun.Run("moonass_spawn", "moonass_spawn karlan", "wait 0.3", "set Visual Moonass scale 1.2", "set Visual Karlan scale 0.5", "look");
+            Assert.Contains("Moonass at 0 2 scale 1.2: ", o);
+            Assert.Contains("Karlan at 0 2 scale 0.5: ", o);
+        }
+
+        [Fact]
+        public void FollowingWorkerWalksAfterThePlayer() {
+            // Only the worker's own Tick (in place of its creature AI's update) moves it.
+            string o = HostRun.Run(Wand.Concat(new[] { "moonass_spawn", "wait 0.5", "aim 0 2", "click middle", "goto 12 0", "wait 4", "look" }).ToArray());
+            Assert.Contains(": follows you. MMB on it again to let it go", o);
+            Match m = Regex.Match(o, @"\nMoonass at ([\d.]+) [\d.-]+ scale 0.8: \w+: follows Player");
+            Assert.True(m.Success, o);
+            Assert.True(float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 8f);
+        }
+    }
+}
