@@ -33,7 +33,7 @@ namespace ZenvidexHost
                 case "equip": Say(p.EquipItem(Item(p, a[1])) ? "Equipped " + a[1] : "Cannot equip " + a[1]); break;
                 case "use": Say(p.UseItemOn(p.GetHoverObject(), Item(p, a[1])) ? "Used " + a[1] : "Nothing took " + a[1]); break;
                 case "goto": p.transform.position = Ground(a[1], a[2]); GameCamera.instance.Follow(); break;
-                case "aim": GameCamera.instance.Aim((a.Length == 2 ? Nearest(p, a[1]) : Ground(a[1], a[2])) + Vector3.up * 0.5f); break;
+                case "aim": GameCamera.instance.Aim(a.Length == 2 ? Nearest(p, a[1]) + Vector3.up * 0.5f : Ground(a[1], a[2])); break;
                 case "click":
                     Hold(shift);
                     ZInput.Press(a[1] == "right" ? "Block" : a[1] == "middle" ? "SecondaryAttack" : "Attack");
