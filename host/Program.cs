@@ -2,6 +2,7 @@
 // then reads lines from standard input and runs frames between them (see README.md for the lines).
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -40,6 +41,9 @@ namespace ZenvidexHost
             foreach (string l in File.ReadAllLines(plugin.Config.ConfigFilePath))
                 if (l.StartsWith("[") || l.Contains(" = ") && !l.StartsWith("#")) Engine.Output("  " + l);
             PrefabManager.InvokeVanillaPrefabsAvailable();
+            foreach (Recipe r in ObjectDB.instance.m_recipes)
+                Engine.Output("Recipe " + r.m_item.name + ": " + string.Join(", ", r.m_resources.Select(q => q.m_resItem.name + " " + q.m_amount))
+                    + " at " + r.m_craftingStationName);
             Frames(0.5f);
         }
 

@@ -23,6 +23,7 @@ namespace Zenvidex.Tests
             Assert.Contains("Prefab KarlanHouse created (based on dverger_guardstone)", o);
             // A3: the wand item.
             Assert.Contains("Item MoonassWand (Moon Wand) created, model: StaffIceShards", o);
+            Assert.Contains("Recipe MoonassWand: Wood 5, Resin 2, Thistle 1 at piece_workbench", o);
         }
     }
 }
