@@ -8,14 +8,17 @@ namespace Zenvidex.Tests
     {
         private static string P(float x, float z) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x, z);
 
-        // Craft and equip the wand, spawn a worker (it stands at about 0 2) and open its chain window with LMB.
+        // Craft and equip the wand, spawn a worker (it stands at about 0 2) and open its chain window with LMB on it.
         public static string[] OpenWindow() => new[] {
             "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand", "equip MoonassWand",
             "moonass_spawn", "wait 1", "aim 0 2", "click left",
         };
 
-        // Open again the chain window of the worker standing at x z (after the window was closed).
-        public static string[] Reopen(float x = 0f, float z = 2f) => new[] { "wait 0.2", "aim " + P(x, z), "click left" };
+        // Open again the chain window of the nearest Moonass (after the window was closed).
+        public static string[] Reopen() => new[] { "wait 0.2", "aim Moonass", "click left" };
+
+        // Open again the chain window of the worker standing at x z.
+        public static string[] Reopen(float x, float z) => new[] { "wait 0.2", "aim " + P(x, z), "click left" };
 
         // Pick the chest, station or bush standing at x z as the selected task's source; the window reopens.
         public static string[] PickSource(float x, float z) => new[] { "press Pick an object", "aim " + P(x, z), "click left" };
