@@ -32,6 +32,14 @@ namespace Zenvidex.Tests
         }
 
         [Fact]
+        public void CargoHangsUnderTheLeftHandShrunkToMaxHeldSize() {
+            string o = HostRun.Run(new[] { "place piece_chest_wood 4 4", "place piece_chest_wood -4 8", "store 4 4 Resin 20" }
+                .Concat(ChainSetup.OpenWindow()).Concat(ChainSetup.SimpleTask(4, 4, -4, 8)).Concat(new[] { "wait 3", "moonass_hands" }).ToArray());
+            Assert.Contains("LeftHand/MoonassHeld_Resin/grip/attach", o);
+            Assert.Contains("[hands] Resin: model 0.37 m, shrunk to 0.12 m", o);
+        }
+
+        [Fact]
         public void EachWorkerGetsItsOwnName() {
             string o = HostRun.Run("moonass_spawn", "moonass_spawn", "moonass_spawn karlan", "wait 0.5", "look");
             string[] names = Regex.Matches(o, @"(?:Moonass|Karlan) got a name: (\w+)").Select(m => m.Groups[1].Value).ToArray();
@@ -42,7 +50,7 @@ namespace Zenvidex.Tests
         [Fact]
         public void SummonedWorkerSpeaksAndRecalledOneLeavesItsItemInTheHouse() {
             string o = HostRun.Run(Wand.Concat(new[] { "place MoonassHouse 0 6", "aim 0 6", "click left", "wait 0.5", "give Thistle 1",
-                "aim Moonass", "use Thistle", "aim 0 6", "click right", "hover" }).ToArray());
+                "aim Moonass", "use Thistle", "goto 0 12", "aim MoonassHouse", "click right", "hover" }).ToArray());
             Assert.Matches(@"\nMoonass: (Me here, master|Me wake up|Me ready to work)\n", o);
             Assert.Contains("went back into the house (0/6)", o);
             Assert.Contains("Lost items: 1", o);

@@ -155,6 +155,8 @@ public class Player : Humanoid {
     private bool TakeInput() => !InventoryGui.IsVisible() && !Menu.IsVisible() && !Jotunn.Managers.GUIManager.InputBlocked;
 
     private void Update() {
+        // Tab closes the open inventory window (and the chest shown in it).
+        if (ReferenceEquals(this, m_localPlayer) && InventoryGui.IsVisible() && ZInput.GetButtonDown("Inventory")) InventoryGui.Hide();
         if (!ReferenceEquals(this, m_localPlayer) || IsDead() || !TakeInput()) return;
         if (ZInput.GetButtonDown("Attack")) StartAttack(null, false);
         if (ZInput.GetButtonDown("SecondaryAttack")) StartAttack(null, true);
@@ -243,7 +245,11 @@ public class BaseAI : MonoBehaviour {
         if (left <= Mathf.Max(dist, 0.01f)) { StopMoving(); return true; }
         float speed = m_character != null ? (run ? m_character.m_runSpeed : m_character.m_walkSpeed) : (run ? 5f : 2f);
         Vector3 dir = d / left;
-        pos = pos + dir * Mathf.Min(speed * dt, left);
+        Vector3 step = dir * Mathf.Min(speed * dt, left);
+        // A solid wall or piece stops the body; it slides along the free axis, as a capsule along a wall.
+        if (Free(pos) && !Free(pos + step))
+            step = Free(pos + new Vector3(step.x, 0f, 0f)) ? new Vector3(step.x, 0f, 0f) : Free(pos + new Vector3(0f, 0f, step.z)) ? new Vector3(0f, 0f, step.z) : Vector3.zero;
+        pos += step;
         if (Heightmap.GetHeight(pos, out float h)) pos.y = h;
         transform.SetPositionAndRotation(pos, Quaternion.LookRotation(dir));
         m_moveDir = dir;
@@ -251,6 +257,9 @@ public class BaseAI : MonoBehaviour {
     }
 
     public void StopMoving() { m_moveDir = Vector3.zero; }
+
+    private static readonly int s_solid = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
+    private static bool Free(Vector3 p) => !Physics.CheckSphere(p + Vector3.up * 0.5f, 0.35f, s_solid, QueryTriggerInteraction.Ignore);
 }
 
 public class MonsterAI : BaseAI {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Container : MonoBehaviour {
+public class Container : MonoBehaviour, Interactable {
     public enum PrivacySetting { Private, Group, Public }
 
     public string m_name = "Container";
@@ -15,8 +15,17 @@ public class Container : MonoBehaviour {
     private void Awake() { m_inventory = new Inventory(m_name, null, m_width, m_height); }
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
-    // Host helper: a player has the chest open (or closed it).
+    // In use while a player has it open in the inventory window.
     public void SetInUse(bool inUse) => m_inUse = inUse;
+
+    // E opens the chest in the inventory window; it stays in use until the window closes.
+    public bool Interact(Humanoid user, bool hold, bool alt) {
+        if (hold || m_inUse) return false;
+        InventoryGui.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 // Smelts queued ore, one at a time, while it has fuel. State lives in its ZDO: "fuel", "queued", "item{i}".

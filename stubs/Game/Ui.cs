@@ -64,7 +64,16 @@ public class Menu {
 
 public class InventoryGui {
     public static bool Visible;
+    private static Container s_container;
     public static bool IsVisible() => Visible;
+
+    // Opens with a chest's contents (that chest is in use) or closes it again.
+    public static void Show(Container c) { Hide(); s_container = c; c.SetInUse(true); Visible = true; }
+    public static void Hide() {
+        if (s_container != null) s_container.SetInUse(false);
+        s_container = null;
+        Visible = false;
+    }
 }
 
 // "$token" words to display text.
