@@ -106,7 +106,9 @@ public class GameCamera : MonoBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCamera(float dt) {
-        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens * 0.1f, m_minDistance, m_maxDistance);
+        // An open window (Jotunn's input block) keeps the wheel from the camera.
+        if (!Jotunn.Managers.GUIManager.InputBlocked)
+            m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens * 0.1f, m_minDistance, m_maxDistance);
         Follow();
     }
 
