@@ -77,6 +77,9 @@ namespace Zenvidex.Tests
             Assert.Contains("piece_chest_wood at -4 0: [Wood x15]", o);
             Assert.Contains("piece_chest_wood at 4 4: []", o);
             Assert.Contains("piece_chest_wood at -4 4: [Wood x9]", o);
+            // F3: the pairs are tried in turn; with none ready it tells why, pair by pair.
+            Assert.Contains("no work. Pair 1: the destination is not ready to accept Wood (condition Less Wood, no room or not found). "
+                + "Pair 2: the source chest has no Wood. Pair 3: the destination is not ready to accept Resin (condition More Resin", o);
             // Task 3 waits for the destination's More, then takes only the Resin.
             Assert.Contains("piece_chest_wood at -4 8: [Resin x1]", o);
             Assert.Contains("piece_chest_wood at 4 8: [Wood x5]", o);
