@@ -39,7 +39,8 @@ namespace Zenvidex.Tests
         [Fact]
         public void LiveSettingsChangeTheNextActionAndAreClamped() {
             string o = HostRun.Run(Wand.Concat(new[] { "give Wood 3", "set House Cost Wood:1", "set House Zenvidex per house 1", "set Chain Max cells 50",
-                "aim 0 8", "click right", "press Build a Moonass House", "aim 0 5", "wait 0.2", "click left", "look", "aim 0 5", "click left", "click left" }).ToArray());
+                "aim 0 8", "click right", "press Build a Moonass House", "aim 0 5", "wait 0.2", "click left", "look", "aim 0 5", "click left",
+                "goto 0 10", "aim MoonassHouse", "click left" }).ToArray());
             Assert.Contains("[Chain] Max cells = 20", o);
             Assert.Contains("Moonass House: Wood ×1. LMB - place, RMB - cancel", o);
             Assert.Contains("Moonass House built", o);

@@ -138,7 +138,6 @@ namespace UnityEngine
             for (Transform t = transform; t != null; t = t.parent) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
-        public static GameObject Find(string name) => FindObjectsByType<GameObject>(FindObjectsSortMode.None).FirstOrDefault(g => g.name == name);
     }
 
     public class Component : Object
@@ -375,14 +374,11 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
     }
 
     public static class PlayerPrefs
     {
         private static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
         public static string GetString(string key, string def = "") => Values.TryGetValue(key, out string v) ? v : def;
-        public static void SetString(string key, string value) => Values[key] = value;
     }
 }

@@ -44,7 +44,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
-        public bool isKinematic, useGravity = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 
@@ -69,7 +68,6 @@ namespace UnityEngine
         }
         public int value;
         public static int NameToLayer(string name) => System.Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
         public static implicit operator int(LayerMask m) => m.value;
     }

@@ -19,7 +19,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold }
 
     public class Shader : Object
     {
@@ -31,7 +30,6 @@ namespace UnityEngine
         public Shader shader;
         public Color color = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material m) { shader = m.shader; color = m.color; name = m.name; }
     }
 
     public class Mesh : Object
@@ -44,7 +42,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -73,7 +70,6 @@ namespace UnityEngine
         public float widthMultiplier = 1f;
         public int positionCount { get => Points.Length; set => Array.Resize(ref Points, value); }
         public void SetPosition(int i, Vector3 p) => Points[i] = p;
-        public Vector3 GetPosition(int i) => Points[i];
     }
 
     public class Light : Behaviour

@@ -15,12 +15,9 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Insert(Mathf.Clamp(i, 0, _parent.Children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -72,15 +69,10 @@ namespace UnityEngine
             Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(l.x / NonZero(s.x), l.y / NonZero(s.y), l.z / NonZero(s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public void LookAt(Vector3 p) { if ((p - position).sqrMagnitude > 0f) rotation = Quaternion.LookRotation(p - position); }
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
     }
 
     public class RectTransform : Transform
     {
         public Vector2 anchorMin, anchorMax, anchoredPosition, pivot = new Vector2(0.5f, 0.5f), sizeDelta;
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        public void SetSizeWithCurrentAnchors(int axis, float size) { if (axis == 0) sizeDelta.x = size; else sizeDelta.y = size; }
     }
 }
