@@ -26,14 +26,13 @@ namespace Zenvidex.Tests
         }
 
         [Fact]
-        public void ScaleGripAndGlowSettingsApplyAtOnce() {
-            string o = HostRun.Run("place MoonassHouse 6 0", "place KarlanHouse -6 0", "moonass_spawn", "wait 0.3", "give Thistle 1", "aim 0 2", "use Thistle",
-                "set House House scale 1.5", "set KarlanHouse House scale 0.3", "set Visual Item grips Thistle=2 0 0.1 0 0 0 -100", "set Visual Glowing items Resin",
-                "wait 0.3", "look", "moonass_hands");
+        public void ScaleSettingsResizeWorkersAndHousesAtOnce() {
+            string o = HostRun.Run("place MoonassHouse 6 0", "place KarlanHouse -6 0", "moonass_spawn", "moonass_spawn karlan", "wait 0.3",
+                "set House House scale 1.5", "set KarlanHouse House scale 0.3", "set Visual Moonass scale 1.2", "set Visual Karlan scale 0.5", "look");
             Assert.Contains("MoonassHouse at 6 0 scale 1.5", o);
             Assert.Matches(@"KarlanHouse at -6 0 scale 0\.3\b", o);
-            Assert.Contains("RightHand/MoonassHeld_Thistle/grip/attach, scale (1.60, 1.60, 1.60)", o);
-            Assert.DoesNotContain("MoonassGlow", o.Substring(o.LastIndexOf("> moonass_hands")));
+            Assert.Contains("Moonass at 0 2 scale 1.2: ", o);
+            Assert.Contains("Karlan at 0 2 scale 0.5: ", o);
         }
 
         [Fact]

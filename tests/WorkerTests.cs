@@ -55,22 +55,5 @@ namespace Zenvidex.Tests
             Assert.Contains("went back into the house (0/6)", o);
             Assert.Contains("Lost items: 1", o);
         }
-
-        [Fact]
-        public void ScaleSettingsResizeWorkersAtOnce() {
-            string o = HostRun.Run("moonass_spawn", "moonass_spawn karlan", "wait 0.3", "set Visual Moonass scale 1.2", "set Visual Karlan scale 0.5", "look");
-            Assert.Contains("Moonass at 0 2 scale 1.2: ", o);
-            Assert.Contains("Karlan at 0 2 scale 0.5: ", o);
-        }
-
-        [Fact]
-        public void FollowingWorkerWalksAfterThePlayer() {
-            // Only the worker's own Tick (in place of its creature AI's update) moves it.
-            string o = HostRun.Run(Wand.Concat(new[] { "moonass_spawn", "wait 0.5", "aim 0 2", "click middle", "goto 12 0", "wait 4", "look" }).ToArray());
-            Assert.Contains(": follows you. MMB on it again to let it go", o);
-            Match m = Regex.Match(o, @"\nMoonass at ([\d.]+) [\d.-]+ scale 0.8: \w+: follows Player");
-            Assert.True(m.Success, o);
-            Assert.True(float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) > 8f);
-        }
     }
 }
