@@ -29,7 +29,6 @@ namespace UnityEngine
         private static bool Dead(Object o) => ReferenceEquals(o, null) || o.Destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object o, float t = 0f) {
             if (o is GameObject go) Engine.DestroyTree(go);
