@@ -90,7 +90,6 @@ public class Humanoid : Character {
         if (vis != null) vis.SetRightItem("");
     }
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item == m_rightItem;
 
     // A swing or cast with the right-hand item (or bare hands) begins.
     [MethodImpl(MethodImplOptions.NoInlining)]

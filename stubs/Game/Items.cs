@@ -74,8 +74,6 @@ public class ItemDrop : MonoBehaviour, Interactable {
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public float m_movementModifier;
             public GameObject m_buildPieces;
             public HitData.DamageTypes m_damages;

@@ -188,14 +188,10 @@ public class ZPackage {
     public string GetBase64() => Convert.ToBase64String(m_stream.ToArray());
     public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(int v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
 }
 
 // Game buttons by name. The host presses them for one frame; they clear at the end of the frame.

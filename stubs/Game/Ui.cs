@@ -83,7 +83,6 @@ public class Localization {
     private string m_language = PlayerPrefs.GetString("language", "English");
 
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string text) => m_words[key.TrimStart('$')] = text;
 
     public string Localize(string text) =>

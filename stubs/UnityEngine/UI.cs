@@ -174,7 +174,6 @@ namespace UnityEngine.UI {
         [Serializable]
         public class OptionData {
             public string text;
-            public Sprite image;
 
             public OptionData() {
             }
