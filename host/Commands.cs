@@ -71,7 +71,7 @@ namespace ZenvidexHost
         private static void Say(string s) => Engine.Output(s);
         private static void Hold(bool shift) { if (shift) ZInput.Hold("AltPlace"); }
         private static string P(Vector3 v) => string.Format(Inv, "{0:0.#} {1:0.#}", v.x, v.z);
-        private static string Name(GameObject go) => go.name.Replace("(Clone)", "");
+        private static string Name(GameObject go) => ZNetView.GetPrefabName(go.name);
 
         private static Vector3 Ground(string x, string z) {
             var v = new Vector3(F(x), 0f, F(z));

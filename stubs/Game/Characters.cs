@@ -201,10 +201,7 @@ public class Player : Humanoid {
             if (have < req.m_amount) missing.Add(Localize(name) + " " + have + "/" + req.m_amount);
         }
         if (missing.Count > 0) { message = "Missing: " + string.Join(", ", missing); return false; }
-        ItemDrop.ItemData made = recipe.m_item.m_itemData.Clone();
-        made.m_dropPrefab = recipe.m_item.gameObject;
-        made.m_stack = Math.Max(1, recipe.m_amount);
-        made.m_equipped = false;
+        ItemDrop.ItemData made = Inventory.NewItem(itemPrefab, Math.Max(1, recipe.m_amount));
         if (!m_inventory.CanAddItem(made)) { message = "Inventory is full"; return false; }
         foreach (Piece.Requirement req in recipe.m_resources) {
             if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);

@@ -178,14 +178,20 @@ public class Inventory {
 
     // Host helper: n items of an ObjectDB prefab.
     public bool AddItem(string prefab, int amount) {
+        ItemDrop.ItemData item = amount > 0 ? NewItem(prefab, amount) : null;
+        return item != null && AddItem(item);
+    }
+
+    // A fresh, unequipped stack of an ObjectDB item prefab; null if there is no such item.
+    internal static ItemDrop.ItemData NewItem(string prefab, int stack) {
         GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-        if (drop == null || amount <= 0) return false;
+        if (drop == null) return null;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = go;
-        item.m_stack = amount;
+        item.m_stack = stack;
         item.m_equipped = false;
-        return AddItem(item);
+        return item;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item) {
@@ -247,16 +253,11 @@ public class Inventory {
             float durability = pkg.ReadSingle();
             var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
             int quality = pkg.ReadInt(), variant = pkg.ReadInt();
-            GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop == null) continue;
-            ItemDrop.ItemData it = drop.m_itemData.Clone();
-            it.m_dropPrefab = go;
-            it.m_stack = stack;
+            ItemDrop.ItemData it = NewItem(prefab, stack);
+            if (it == null) continue;
             it.m_durability = durability;
             it.m_quality = quality;
             it.m_variant = variant;
-            it.m_equipped = false;
             bool taken = pos.x < 0 || pos.x >= m_width || pos.y < 0 || pos.y >= m_height
                 || m_inventory.Exists(o => o.m_gridPos.x == pos.x && o.m_gridPos.y == pos.y);
             it.m_gridPos = taken ? FindEmptySlot() : pos;

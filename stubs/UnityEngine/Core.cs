@@ -221,17 +221,8 @@ namespace UnityEngine
             EndOfFrame?.Invoke();
         }
 
-        private static List<Behaviour> ActiveBehaviours() {
-            var list = new List<Behaviour>();
-            foreach (GameObject root in Roots.ToArray())
-                if (root.activeInHierarchy) Walk(root, list);
-            return list;
-        }
-        private static void Walk(GameObject go, List<Behaviour> list) {
-            if (!go.activeSelf) return;
-            foreach (Component c in go.Comps) if (c is Behaviour b && b.enabled && b.Awoken) list.Add(b);
-            foreach (Transform t in go.transform.Children.ToArray()) Walk(t.gameObject, list);
-        }
+        private static List<Behaviour> ActiveBehaviours() =>
+            Roots.ToArray().SelectMany(root => root.GetComponentsInChildren<Behaviour>()).Where(b => b.enabled && b.Awoken).ToList();
 
         internal static void Send(Component c, string message) {
             Type type = c.GetType();
