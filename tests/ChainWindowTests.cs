@@ -11,7 +11,7 @@ namespace Zenvidex.Tests
         private static int Accepts(string o) => new[] { "Me do it, master", "Me understand, me run", "Yes, master, me already carry" }.Sum(p => Count(o, "Moonass: " + p));
 
         // Lines and arrays of lines, in order, through the host.
-        private static string Run(params object[] parts) => HostRun.Run(parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray());
+        private static string Run(params object[] parts) => HostRun.Run(HostRun.Lines(parts));
 
         // What each `ui` line printed, in order.
         private static string[] Views(string o) => o.Split("> ui\n").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();

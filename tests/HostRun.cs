@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Zenvidex.Tests
 {
@@ -8,6 +11,10 @@ namespace Zenvidex.Tests
     public static class HostRun
     {
         public static string Run(params string[] lines) => RunWithSettings(out _, lines);
+
+        /// <summary>Lines and arrays of lines (nested as deep as need be), in order.</summary>
+        public static string[] Lines(params object[] parts) => parts.SelectMany(Flat).ToArray();
+        private static IEnumerable<string> Flat(object p) => p is string s ? new[] { s } : ((IEnumerable)p).Cast<object>().SelectMany(Flat);
 
         /// <summary>Also gives the settings file as the host left it.</summary>
         public static string RunWithSettings(out string settings, params string[] lines) {

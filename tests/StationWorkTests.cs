@@ -10,8 +10,7 @@ namespace Zenvidex.Tests
     public class StationWorkTests
     {
         // Lines and line arrays (ChainSetup) in order.
-        private static string Run(params object[] parts) => HostRun.Run(parts.SelectMany(Flat).ToArray());
-        private static IEnumerable<string> Flat(object p) => p is string s ? new[] { s } : ((object[])p).SelectMany(Flat);
+        private static string Run(params object[] parts) => HostRun.Run(HostRun.Lines(parts));
 
         // Zone lines: the centre picked with the aim at x z (ground or an object of the zone's kind), shrunk by wheel steps.
         private static string[] Zone(string label, string aim, params string[] wheel) =>
