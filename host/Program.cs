@@ -43,8 +43,14 @@ namespace ZenvidexHost
             PrefabManager.InvokeVanillaPrefabsAvailable();
             foreach (Recipe r in ObjectDB.instance.m_recipes)
                 Engine.Output("Recipe " + r.m_item.name + ": " + string.Join(", ", r.m_resources.Select(q => q.m_resItem.name + " " + q.m_amount))
-                    + " at " + r.m_craftingStationName);
+                    + " at " + r.m_craftingStationName + IconText(r.m_item.m_itemData.m_shared.m_icons[0]));
             Frames(0.5f);
+        }
+
+        // The size of an item's icon and the colour at its centre (item icons are blank placeholders of the game stand-in).
+        private static string IconText(Sprite icon) {
+            Texture2D t = icon.texture;
+            return $", icon {t.width}x{t.height}, centre {t.GetPixels()[t.height / 2 * t.width + t.width / 2]}";
         }
 
         public static void Frames(float seconds) {

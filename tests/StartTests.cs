@@ -21,9 +21,9 @@ namespace Zenvidex.Tests
             Assert.Contains("Prefab Karlan created (based on Dverger)", o);
             Assert.Contains("Prefab MoonassHouse created (based on Spawner_GreydwarfNest)", o);
             Assert.Contains("Prefab KarlanHouse created (based on dverger_guardstone)", o);
-            // A3: the wand item.
+            // A3: the wand item, its icon on the default background (brightened at the centre).
             Assert.Contains("Item MoonassWand (Moon Wand) created, model: StaffIceShards", o);
-            Assert.Contains("Recipe MoonassWand: Wood 5, Resin 2, Thistle 1 at piece_workbench", o);
+            Assert.Contains("Recipe MoonassWand: Wood 5, Resin 2, Thistle 1 at piece_workbench, icon 64x64, centre RGBA(0.557, 0.371, 1.052, 0.900)", o);
         }
     }
 }

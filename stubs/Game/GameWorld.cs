@@ -112,7 +112,7 @@ public static class GameWorld {
         shared.m_name = "$item_" + name.ToLowerInvariant();
         shared.m_itemType = type;
         shared.m_maxStackSize = maxStack;
-        shared.m_icons = new[] { Sprite.Create(null, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f) };
+        shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f) };
         drop.m_itemData.m_dropPrefab = go;
         Model(go.transform, size, box.center);
         Model(Path(go, "attach"), size, new Vector3(0f, size.y * 0.5f, 0f));
