@@ -27,7 +27,7 @@ namespace ZenvidexHost
                 case "wait": Program.Frames(F(a[1])); return;
                 case "place": Say(GameWorld.Place(a[1], Ground(a[2], a[3]), a.Length < 5 || a[4] != "other") != null ? "Placed " + a[1] : "Unknown prefab " + a[1]); break;
                 case "remove": Remove(Ground(a[1], a[2])); break;
-                case "store": Say(Near<Container>(Ground(a[1], a[2]), 2f)?.GetInventory().AddItem(a[3], int.Parse(a[4])) == true ? "Stored" : "No room or no chest there"); break;
+                case "store": Store(Near<Container>(Ground(a[1], a[2]), 2f)?.GetInventory(), a[3], int.Parse(a[4])); break;
                 case "give": Say(p.GetInventory().AddItem(a[1], a.Length > 2 ? int.Parse(a[2]) : 1) ? "Given " + a[1] : "Could not give " + a[1]); break;
                 case "craft": p.Craft(a[1], out string msg); Say(msg); break;
                 case "equip": Say(p.EquipItem(Item(p, a[1])) ? "Equipped " + a[1] : "Cannot equip " + a[1]); break;
@@ -69,6 +69,15 @@ namespace ZenvidexHost
 
         private static float F(string s) => float.Parse(s, Inv);
         private static void Say(string s) => Engine.Output(s);
+
+        // Puts n items into the chest's inventory and says how many went in.
+        private static void Store(Inventory inv, string prefab, int n) {
+            if (inv == null) { Say("No chest there"); return; }
+            int before = inv.GetAllItems().Sum(i => i.m_stack);
+            inv.AddItem(prefab, n);
+            int stored = inv.GetAllItems().Sum(i => i.m_stack) - before;
+            Say(stored == n ? "Stored" : "Stored " + stored + " of " + n + " (no room or no such item)");
+        }
         private static void Hold(bool shift) { if (shift) ZInput.Hold("AltPlace"); }
         private static string P(Vector3 v) => string.Format(Inv, "{0:0.#} {1:0.#}", v.x, v.z);
         private static string Name(GameObject go) => ZNetView.GetPrefabName(go.name);

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using Zenvidex;
@@ -17,7 +16,6 @@ namespace ZenvidexHost
 
         public static int Main(string[] args) {
             TextWriter output = System.Console.Out;
-            Engine.Output = s => output.WriteLine(s);
             // An optional argument points the settings at another folder (the tests use one each).
             Start(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config"));
             string line;
@@ -27,7 +25,6 @@ namespace ZenvidexHost
                 try { Commands.Run(line.Trim()); }
                 catch (Exception e) { output.WriteLine("Host error: " + e.Message); }
             }
-            new Harmony(ZenvidexPlugin.Guid).UnpatchAll(ZenvidexPlugin.Guid);
             return 0;
         }
 

@@ -8,11 +8,11 @@ namespace Zenvidex.Tests
     {
         private static string P(float x, float z) => string.Format(CultureInfo.InvariantCulture, "{0} {1}", x, z);
 
-        // Craft and equip the wand, spawn a worker (it stands at about 0 2) and open its chain window with LMB on it.
-        public static string[] OpenWindow() => new[] {
-            "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand", "equip MoonassWand",
-            "moonass_spawn", "wait 1", "aim 0 2", "click left",
-        };
+        // Craft and equip the wand.
+        public static readonly string[] Wand = { "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand", "equip MoonassWand" };
+
+        // With the wand, spawn a worker (it stands at about 0 2) and open its chain window with LMB on it.
+        public static string[] OpenWindow() => Wand.Concat(new[] { "moonass_spawn", "wait 1", "aim 0 2", "click left" }).ToArray();
 
         // Open again the chain window of the nearest Moonass (after the window was closed).
         public static string[] Reopen() => new[] { "wait 0.2", "aim Moonass", "click left" };

@@ -1,6 +1,7 @@
 using System.Linq;
 using Xunit;
 using static Zenvidex.Tests.ChainSetup;
+using static Zenvidex.Tests.HostRun;
 
 namespace Zenvidex.Tests
 {
@@ -10,19 +11,13 @@ namespace Zenvidex.Tests
         // The worker's accept line: one of its three variants.
         private static int Accepts(string o) => new[] { "Me do it, master", "Me understand, me run", "Yes, master, me already carry" }.Sum(p => Count(o, "Moonass: " + p));
 
-        // Lines and arrays of lines, in order, through the host.
-        private static string Run(params object[] parts) => HostRun.Run(HostRun.Lines(parts));
-
-        // What each `ui` line printed, in order.
-        private static string[] Views(string o) => o.Split("> ui\n").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();
-
         private static int Count(string o, string s) => (o.Length - o.Replace(s, "").Length) / s.Length;
 
         [Fact]
         public void D3_WindowOpensClosesAndTheWorkerAcceptsAChangedChain() {
             string o = Run("place piece_chest_wood 4 4", "place piece_chest_wood -4 4", OpenWindow(), "ui", SimpleTask(4, 4, -4, 4),
                 Reopen(), "ui", "click right", Reopen(), "press + Task (1/20)", "click right");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Chain: ", v[0]);
             Assert.Contains("[+ Task (1/20)]\n[Save chain]\n[My chains] (off)\n[Close]", v[0]);
             Assert.Contains("\"While\" - a check in another chest or station", v[0]);
@@ -30,14 +25,14 @@ namespace Zenvidex.Tests
             Assert.Contains("[> 1. Chest -> Chest]", v[1]);
             Assert.Equal(2, Count(v[1], "[Chest - 6 m]"));
             Assert.Equal(2, Accepts(o));
-            Assert.Equal(1, Accepts(o.Substring(0, o.IndexOf("> ui\n", o.IndexOf("> press Close")))));
+            Assert.Equal(1, Accepts(Before(o, "aim Moonass")));
         }
 
         [Fact]
         public void D4_TasksAreAddedSelectedMovedAndRemoved() {
             string o = Run("set Chain Max cells 2", "place piece_chest_wood 4 4", OpenWindow(), PickSource(4, 4), "press + Task (1/2)", "ui",
                 "press + Task (2/2)", "press v", "ui", "press 2. Chest -> ?", "press ^ #2", "ui", "press × #2", "ui", "press ×", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("[1. Chest -> ?]\n[^] (off)\n[v]\n[×]\n[> 2. ? -> ?]\n[^]\n[v] (off)\n[×]\nTask 2: a source and at least one destination are needed", v[0]);
             Assert.Contains("No more than 2 tasks (setting [Chain] Max cells)", o);
             Assert.Contains("[> 1. ? -> ?]", v[1]);
@@ -55,7 +50,7 @@ namespace Zenvidex.Tests
             string o = Run("set Chain Max radius 12", OpenWindow(), "ui", "choose 1 Chests", "point Chests", "wheel 1", "wheel 1 shift", "ui",
                 "wheel -1 shift", "wheel -1 shift", "wheel -1", "ui", "choose 2 Square", "point Square", "wheel -1", "ui", "wheel -1", "wheel -1", "ui",
                 "press Close", Reopen(), "ui", "choose 1 Target", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("dropdown 1: (Target) | Chests | Stations | Bushes", v[0]);
             Assert.Contains("dropdown 3: (Target) | Chests | Stations | Planting field", v[0]);
             Assert.Contains("dropdown 1: Target | (Chests) | Stations | Bushes\ndropdown 2: (Circle) | Square\n[Pick the center: radius 12 m]", v[1]);
@@ -71,7 +66,7 @@ namespace Zenvidex.Tests
         public void D6_PickingAZoneCentreAndAnObjectInTheWorld() {
             string o = Run("place piece_chest_wood 4 4", "place RaspberryBush -4 4", OpenWindow(), "choose 1 Chests", "press Pick the center: radius 10 m",
                 "aim 4 4", "wheel 1", "click left", "ui", "press Pick an object", "aim 2 4", "click right", "ui", "choose 1 Target", PickSource(-4, 4), "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Task 1, source: LMB - zone center (chests) on an object or on the ground. Mouse wheel - zone size (Shift - by 5 m). RMB - back", o);
             Assert.Contains("Zone size: radius 11 m", o);
             Assert.Contains("Zone placed", o);
@@ -108,7 +103,7 @@ namespace Zenvidex.Tests
             string o = Run("place piece_chest_wood 4 4", "store 4 4 Wood 5", OpenWindow(), PickSource(4, 4), "press All items", "ui", "press >", "ui",
                 "press <", "press [ ] Wood", "press [ ] Coal", "press [ ] Tin", "type 1 ore", "ui", "type 1 zzz", "ui", "press Done", "ui",
                 "press Wood, Coal and 1 more", "press All items", "press Done", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Task 1: which items to take\nfield 1: \nFound: 15 of 15\n[[ ] Wood]", v[0]);
             Assert.Contains("Page 1/2", v[0]);
             Assert.Contains("[[ ] Yggdrasil wood]", v[1]);
@@ -125,7 +120,7 @@ namespace Zenvidex.Tests
                 PickDestination(0, -4, 4), PickDestination(1, -4, -4), "ui", "choose 2 Wood", "ui", "choose 4 Search in the list...", "ui",
                 "press Copper ore", "ui", "press + Destination (2/6)", "press + Destination (3/6)", "press + Destination (4/6)", "press + Destination (5/6)",
                 "press + Destination (6/6)", "press × #7", "press × #6", "press × #5", "press × #4", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("[> 1. Chest -> Chest/Station]", v[0]);
             Assert.Contains("dropdown 2: Search in the list... | (Any item) | Black marble | Carrot", v[0]);
             // A smelter destination lists what it accepts: its ores and its fuel.
@@ -145,7 +140,7 @@ namespace Zenvidex.Tests
         public void D9_WhileCheckRow() {
             string o = Run("place piece_chest_wood 4 4", OpenWindow(), "press Pick a chest or station to check", "aim 4 4", "click left", "ui",
                 "choose 1 While less", "press Done", "ui", "press × #3", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Task 1, check: LMB on an object (chest or station). RMB - cancel", o);
             Assert.Contains("Task 1: \"while\" check\ndropdown 1: (No check) | While has | While more | While less\n[Done]", v[0]);
             Assert.Contains("While\n[Check: Chest - 6 m]\n[while Black marble less than 10]", v[1]);
@@ -157,7 +152,7 @@ namespace Zenvidex.Tests
             string o = Run("place piece_chest_wood 4 4", "place smelter -4 -4", "store 4 4 Wood 5", "store 4 4 Hammer 1", OpenWindow(), PickSource(4, 4),
                 PickDestination(0, -4, -4), "press no condition", "ui", "choose 1 While more", "press +10", "press +1", "press -1", "press -10", "press -10", "ui",
                 "choose 2 Hammer", "ui", "press Done", "press while there is room", "ui", "press Done", "choose 1 Stations", "press no condition", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Task 1: source condition\ndropdown 1: (No condition) | While has | While more | While less\n[Done]", v[0]);
             Assert.Contains("dropdown 2: (Wood) | Hammer |", v[1]);
             Assert.Contains("[-10]\n[-1]\n0\n[+1]\n[+10]", v[1]);
@@ -171,7 +166,7 @@ namespace Zenvidex.Tests
         public void D11_FavouritesAreListedFirst() {
             string o = Run("place piece_chest_wood 4 4", OpenWindow(), PickSource(4, 4), "press All items", "press [ ] Tin right", "ui", "press Done",
                 "press Any item", "press Coal right", "ui", "press Close", Reopen(), "ui", "press All items", "press [ ] * Tin right", "press Done", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("Found: 15 of 15\n[[ ] * Tin]\n[[ ] Black marble]", v[0]);
             Assert.Contains("dropdown 2: Search in the list... | (Any item) | * Coal | * Tin | Black marble", v[1]);
             // Kept with the player: the same after closing and reopening; a second RMB takes it off.
@@ -187,14 +182,14 @@ namespace Zenvidex.Tests
             Assert.Contains("Saved: \"Chain 1\"", o);
             Assert.Contains("Saved: \"Chain 8\"", o);
             Assert.Contains("You can keep at most 8 chains: delete one in \"My chains\"", o);
-            Assert.Contains("[My chains]\n", Views(o)[0]);
+            Assert.Contains("[My chains]\n", Replies(o, "ui")[0]);
         }
 
         [Fact]
         public void D13_MyChainsAddOrDelete() {
             string o = Run("place piece_chest_wood 4 4", "place piece_chest_wood -4 4", OpenWindow(), SimpleTask(4, 4, -4, 4), Reopen(),
                 "press Save chain", "press My chains", "ui", "press Chain 1 (tasks: 1)", "ui", "press My chains", "press ×", "ui");
-            string[] v = Views(o);
+            string[] v = Replies(o, "ui");
             Assert.Contains("My chains\n[Chain 1 (tasks: 1)]\n[×]\n1. Chest -> Chest\n[Back]", v[0]);
             Assert.Contains("Added: \"Chain 1\"", o);
             Assert.Contains("[1. Chest -> Chest]", v[1]);

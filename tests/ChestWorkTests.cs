@@ -16,8 +16,7 @@ namespace Zenvidex.Tests
             HostRun.Lines("press " + button, "choose 1 " + cond, "choose 2 " + item, steps, "press Done");
 
         // A house at 0 6.7 with the wand; LMB on it summons a worker (its home), LMB on the worker opens its window.
-        private static readonly string[] Summoned = { "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand",
-            "equip MoonassWand", "place MoonassHouse 0 6.7", "aim 0 6.7", "click left", "aim Moonass", "click left" };
+        private static readonly string[] Summoned = HostRun.Lines(ChainSetup.Wand, "place MoonassHouse 0 6.7", "aim 0 6.7", "click left", "aim Moonass", "click left");
 
         // Where the worker stands, as the last `look` saw it.
         private static (float x, float z) At(string o) {
@@ -27,9 +26,9 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void ChestToChestTakesTheFilteredItemsAndWaitsWhileTheChestIsOpen() {
-            string o = HostRun.Run(HostRun.Lines(Chests("3 0", "-3 0"), "store 3 0 Wood 30", "store 3 0 Resin 5", ChainSetup.OpenWindow(),
+            string o = HostRun.Run(Chests("3 0", "-3 0"), "store 3 0 Wood 30", "store 3 0 Resin 5", ChainSetup.OpenWindow(),
                 ChainSetup.PickSource(3, 0), "press All items", "press [ ] Wood", "press Done", ChainSetup.PickDestination(0, -3, 0),
-                "press Close", "aim 3 0", "key Use", "wait 3", "aim 1.4 1.1", "hover", "key Inventory", "wait 1", "look 6", "wait 3", "look 6"));
+                "press Close", "aim 3 0", "key Use", "wait 3", "aim 1.4 1.1", "hover", "key Inventory", "wait 1", "look 6", "wait 3", "look 6");
             // F4: it walks to the chest, waits while the player has it open, F17: and says so.
             Assert.Matches(@"Hover: \w+: waits: the chest is open\nChain: tasks: 1, pairs: 1", o);
             Assert.Matches(@"Moonass at .*: \w+: carries Wood x30 \| Chain: tasks: 1, pairs: 1", o);
@@ -42,10 +41,10 @@ namespace Zenvidex.Tests
         [Fact]
         public void EachRouteWithADestinationIsOnePair() {
             // F1: Wood -> B; everything else -> C; Thistle -> D is dropped: the source's filter (Wood, Resin) forbids it.
-            string o = HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0", "-4 4", "-4 8"), ChainSetup.OpenWindow(), ChainSetup.PickSource(4, 0),
+            string o = HostRun.Run(Chests("4 0", "-4 0", "-4 4", "-4 8"), ChainSetup.OpenWindow(), ChainSetup.PickSource(4, 0),
                 "press All items", "press [ ] Wood", "press [ ] Resin", "press Done",
                 ChainSetup.PickDestination(0, -4, 0), "choose 2 Wood", ChainSetup.PickDestination(1, -4, 4), ChainSetup.PickDestination(2, -4, 8),
-                "choose 6 Thistle", "press Close", "store 4 0 Wood 20", "store 4 0 Resin 5", "store 4 0 Thistle 3", "wait 15", "look"));
+                "choose 6 Thistle", "press Close", "store 4 0 Wood 20", "store 4 0 Resin 5", "store 4 0 Thistle 3", "wait 15", "look");
             Assert.Contains("Chain: tasks: 1, pairs: 2", o);
             Assert.Contains("piece_chest_wood at 4 0: [Thistle x3]", o);
             Assert.Contains("piece_chest_wood at -4 0: [Wood x20]", o);
@@ -55,7 +54,7 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void SourceAndDestinationConditionsDecideWhatAndHowMuch() {
-            string o = HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0", "4 4", "-4 4", "4 8", "-4 8"), ChainSetup.OpenWindow(),
+            string o = HostRun.Run(Chests("4 0", "-4 0", "4 4", "-4 4", "4 8", "-4 8"), ChainSetup.OpenWindow(),
                 // Task 1: the excess above 10 (More) into a chest that takes Wood while it has less than 15 (Less).
                 ChainSetup.PickSource(4, 0), ChainSetup.PickDestination(0, -4, 0),
                 Cond("no condition", "While more", "Wood"), Cond("no condition", "While less", "Wood", "press +1", "press +1", "press +1", "press +1", "press +1"),
@@ -66,7 +65,7 @@ namespace Zenvidex.Tests
                 "press + Task (2/20)", ChainSetup.PickSource(4, 8), ChainSetup.PickDestination(0, -4, 8),
                 Cond("no condition", "While has", "Resin"), Cond("no condition", "While more", "Resin", "press -10", "press +1", "press +1"),
                 "press Close", "store 4 0 Wood 30", "store -4 0 Wood 5", "store 4 4 Wood 8", "store -4 4 Wood 1",
-                "store 4 8 Resin 5", "store 4 8 Wood 5", "store -4 8 Resin 1", "wait 20", "look", "store -4 8 Resin 2", "wait 10", "look"));
+                "store 4 8 Resin 5", "store 4 8 Wood 5", "store -4 8 Resin 1", "wait 20", "look", "store -4 8 Resin 2", "wait 10", "look");
             // A partial load: 20 above the 10 could go, 10 fit under the 15.
             Assert.Contains("pair 1: took Wood x10 from the chest", o);
             Assert.Contains("piece_chest_wood at 4 0: [Wood x20]", o);
@@ -90,9 +89,9 @@ namespace Zenvidex.Tests
                 "wheel -1 shift", "wheel -1 shift", "wheel -1", "wheel -1", "wheel -1", "wheel -1", "click left",
                 "choose 4 Chests", "press Pick the center: radius 10 m", "aim -6 0", "wheel -1 shift", "wheel -1", "wheel -1", "click left",
                 Cond("no condition #2", "While less", "Wood", "press +10"), "press Close");
-            string o = HostRun.Run(HostRun.Lines(Chests("6 0", "8 2", "9.5 1.5", "-6 0", "-6 2.5", "-6 -4"), "goto 3 -3", "moonass_spawn", "goto 0 0",
+            string o = HostRun.Run(Chests("6 0", "8 2", "9.5 1.5", "-6 0", "-6 2.5", "-6 -4"), "goto 3 -3", "moonass_spawn", "goto 0 0",
                 ChainSetup.OpenWindow(), chain, ChainSetup.Reopen(3, -1), chain,
-                "store 6 0 Wood 25", "store 8 2 Wood 25", "store 9.5 1.5 Wood 25", "wait 25", "look"));
+                "store 6 0 Wood 25", "store 8 2 Wood 25", "store 9.5 1.5 Wood 25", "wait 25", "look");
             Assert.Equal(2, Regex.Matches(o, @"\[chain\] \w+: pair 1: took Wood").Select(m => m.Value).Distinct().Count());
             Assert.Contains("piece_chest_wood at -6 0: [Wood x20]", o);
             Assert.Contains("piece_chest_wood at -6 2.5: [Wood x20]", o);
@@ -105,21 +104,20 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void WhileCheckHoldsThePairUntilItIsMet() {
-            string o = HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0", "-4 5"), "store 4 0 Wood 30", ChainSetup.OpenWindow(),
+            string o = HostRun.Run(Chests("4 0", "-4 0", "-4 5"), "store 4 0 Wood 30", ChainSetup.OpenWindow(),
                 ChainSetup.PickSource(4, 0), ChainSetup.PickDestination(0, -4, 0),
                 "press Pick a chest or station to check", "aim -4 5", "click left", "choose 1 While has", "choose 2 Coal", "press Done",
-                "press Close", "wait 8", "look", "store -4 5 Coal 1", "wait 8", "look"));
+                "press Close", "wait 8", "look", "store -4 5 Coal 1", "wait 8", "look");
             Assert.Contains("Pair 1: the \"while\" check is not met", o);
-            string[] parts = o.Split("> store -4 5 Coal 1");
-            Assert.Contains("piece_chest_wood at 4 0: [Wood x30]", parts[0]);
-            Assert.Contains("piece_chest_wood at -4 0: [Wood x30]", parts[1]);
+            Assert.Contains("piece_chest_wood at 4 0: [Wood x30]", HostRun.Before(o, "store -4 5 Coal 1"));
+            Assert.Contains("piece_chest_wood at -4 0: [Wood x30]", HostRun.After(o, "store -4 5 Coal 1"));
         }
 
         // A load taken from 4 0 for -4 0; while the player has -4 0 open, it fills it (and the source, if asked).
         private static string Stranded(string[] start, bool fillSource) =>
-            HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0"), "store 4 0 Wood 30", start, ChainSetup.SimpleTask(4, 0, -4, 0),
+            HostRun.Run(Chests("4 0", "-4 0"), "store 4 0 Wood 30", start, ChainSetup.SimpleTask(4, 0, -4, 0),
                 "aim -4 0", "key Use", "wait 4", "store -4 0 Coal 1000", fillSource ? new[] { "store 4 0 Coal 1000" } : new string[0], "key Inventory",
-                "wait 25", "look", "aim 0 6.7", "key Use", "look 1"));
+                "wait 25", "look", "aim 0 6.7", "key Use", "look 1");
 
         [Fact]
         public void CargoWithNowhereToGoGoesBackToItsSourceThenToTheHouseThenOnTheGround() {
@@ -142,19 +140,19 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void RemovedChestErasesOnlyTheTasksThatUsedIt() {
-            string o = HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0", "4 4", "-4 4"), "store 4 0 Wood 10", "store 4 4 Resin 5", ChainSetup.OpenWindow(),
+            string o = HostRun.Run(Chests("4 0", "-4 0", "4 4", "-4 4"), "store 4 0 Wood 10", "store 4 4 Resin 5", ChainSetup.OpenWindow(),
                 ChainSetup.PickSource(4, 0), ChainSetup.PickDestination(0, -4, 0), "press + Task (1/20)", ChainSetup.SimpleTask(4, 4, -4, 4),
-                "wait 10", "remove -4 4", "wait 16", "look", "store 4 0 Wood 5", "wait 8", "look"));
+                "wait 10", "remove -4 4", "wait 16", "look", "store 4 0 Wood 5", "wait 8", "look");
             Assert.Contains("chain broken: the destination Chest (cell 4,", o);
             Assert.Matches(@"erased 1 task\(s\), \d destination\(s\); tasks left: 1", o);
-            Assert.Contains("Chain: tasks: 1, pairs: 1", o.Split("> remove")[1]);
+            Assert.Contains("Chain: tasks: 1, pairs: 1", HostRun.After(o, "remove"));
             // The other task still works.
             Assert.Contains("piece_chest_wood at -4 0: [Wood x15]", o);
         }
 
         [Fact]
         public void IdleWorkerWalksHome() {
-            string o = HostRun.Run(HostRun.Lines(Chests("4 0", "-4 0"), "store 4 0 Wood 10", Summoned, ChainSetup.SimpleTask(4, 0, -4, 0), "wait 20", "look"));
+            string o = HostRun.Run(Chests("4 0", "-4 0"), "store 4 0 Wood 10", Summoned, ChainSetup.SimpleTask(4, 0, -4, 0), "wait 20", "look");
             Assert.Contains("pair 1: put Wood x10 into the chest", o);
             (float x, float z) = At(o);
             Assert.True(x * x + (z - 6.7f) * (z - 6.7f) <= 3.6f * 3.6f, o);
@@ -162,11 +160,11 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void FollowingWorkerKeepsNearRunsWhenFarAndIsMovedWhenVeryFar() {
-            string o = HostRun.Run(HostRun.Lines(ChainSetup.OpenWindow(), "press Close", "wait 0.2", "click middle", "goto 15 2", "wait 1", "look 40",
-                "wait 5", "look 40", "goto 60 2", "wait 0.2", "look 5"));
+            string o = HostRun.Run(ChainSetup.OpenWindow(), "press Close", "wait 0.2", "click middle", "goto 15 2", "wait 1", "look 40",
+                "wait 5", "look 40", "goto 60 2", "wait 0.2", "look 5");
             // It runs (5 m in a second) while far, stops within 3 m, and is put behind the player when over 30 m away.
-            Assert.True(At(o.Split("> wait 5")[0]).x >= 4.5f, o);
-            Assert.InRange(At(o.Split("> goto 60")[0]).x, 12f, 12.6f);
+            Assert.True(At(HostRun.Before(o, "wait 5")).x >= 4.5f, o);
+            Assert.InRange(At(HostRun.Before(o, "goto 60")).x, 12f, 12.6f);
             Assert.Contains("fell behind, moved to Player", o);
             Assert.Contains("Moonass at 60 0.5 scale 0.8: ", o);
         }
@@ -174,8 +172,8 @@ namespace Zenvidex.Tests
         [Fact]
         public void StuckWorkerStepsAsideAroundTheObstacle() {
             // A workbench built between the worker and the source chest after the chain is set.
-            string o = HostRun.Run(HostRun.Lines(Chests("0 11", "-3 0"), ChainSetup.OpenWindow(), "goto 3 0", ChainSetup.PickSource(0, 11),
-                "store 0 11 Wood 30", ChainSetup.PickDestination(0, -3, 0), "press Close", "place piece_workbench 0 6", "wait 20", "look 12"));
+            string o = HostRun.Run(Chests("0 11", "-3 0"), ChainSetup.OpenWindow(), "goto 3 0", ChainSetup.PickSource(0, 11),
+                "store 0 11 Wood 30", ChainSetup.PickDestination(0, -3, 0), "press Close", "place piece_workbench 0 6", "wait 20", "look 12");
             Assert.Matches(@"stuck \(1\), going around", o);
             Assert.Contains("piece_chest_wood at -3 0: [Wood x30]", o);
         }

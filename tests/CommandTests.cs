@@ -8,19 +8,13 @@ namespace Zenvidex.Tests
     // Jobs B1–B5: the console commands, typed into the game console through the host.
     public class CommandTests
     {
-        private static readonly string[] EnglishNames = File.ReadAllLines(Path.Combine(Root(), "src", "names_en.txt")).Where(l => !l.StartsWith("#")).ToArray();
-
-        internal static string Root() {
-            string d = System.AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(d, "Zenvidex.sln"))) d = Path.GetDirectoryName(d);
-            return d;
-        }
+        private static readonly string[] EnglishNames = File.ReadAllLines(Path.Combine(HostRun.Root(), "src", "names_en.txt")).Where(l => !l.StartsWith("#")).ToArray();
 
         [Fact]
         public void SpawnMakesNamedWorkersInFrontOfThePlayer() {
             string o = HostRun.Run("moonass_spawn", "moonass_spawn karlan", "wait 0.5", "look");
             Assert.Contains("[Moonass] Prefab in ZNetScene: True", o);
-            Assert.Equal(2, Regex.Matches(o, "Instance created").Count / 2);
+            Assert.Equal(2, Regex.Matches(o, @"\[Moonass\] Instance created").Count);
             Match m = Regex.Match(o, @"\nMoonass at 0 2 scale 0.8: (\w+): ");
             Assert.True(m.Success, o);
             Assert.Contains(m.Groups[1].Value, EnglishNames);
@@ -54,6 +48,7 @@ namespace Zenvidex.Tests
             Assert.Contains("[Moonass] Common grip: scale 1, offset 0 0.1 0, rotation -10 100 50", o);
             Assert.Contains("[Moonass] Common grip: scale 0.5, offset 0 0.2 0, rotation -10 100 50", o);
             Assert.Contains("[Moonass] Grip of Thistle: scale 2, offset 0 0.1 0, rotation 0 0 -100, glows", o);
+            // E2: the held model hangs under the right hand, rebuilt with the new grip.
             Assert.Contains("RightHand/MoonassHeld_Thistle/grip/attach, scale (1.60, 1.60, 1.60)", o);
             Assert.Contains("[Moonass] Resin: own grip removed, the common one is used now", o);
             Assert.Contains("Held item scale = 0.5", cfg);
@@ -82,8 +77,8 @@ namespace Zenvidex.Tests
             Assert.Contains("[Moonass] Thistle: does not glow", o);
             Assert.Contains("Glowing items = Resin=1 0.5 0.2 4 2", cfg);
             // The light left the held model once Thistle stopped glowing.
-            Assert.Contains("MoonassGlow", o.Substring(0, o.IndexOf("> moonass_glow")));
-            Assert.DoesNotContain("MoonassGlow", o.Substring(o.LastIndexOf("> moonass_hands")));
+            Assert.Contains("MoonassGlow", HostRun.Before(o, "moonass_glow"));
+            Assert.DoesNotContain("MoonassGlow", HostRun.Replies(o, "moonass_hands").Last());
         }
 
         [Fact]

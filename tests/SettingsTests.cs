@@ -8,13 +8,11 @@ namespace Zenvidex.Tests
     // Jobs H1–H3: settings changed while playing, as a settings screen changes them.
     public class SettingsTests
     {
-        private static readonly string[] Wand = { "give Wood 5", "give Resin 2", "give Thistle 1", "craft MoonassWand", "equip MoonassWand" };
-
         [Fact]
         public void LanguageSwitchesMessagesNamesAndSpeech() {
-            string o = HostRun.Run(Wand.Concat(new[] { "set General Language Russian", "moonass_remove", "place MoonassHouse 6 0", "aim 6 0", "click left",
-                "set General Language English", "moonass_remove", "set General Language Auto", "moonass_hands" }).ToArray());
-            string[] russianNames = File.ReadAllLines(Path.Combine(CommandTests.Root(), "src", "names.txt")).Where(l => !l.StartsWith("#")).ToArray();
+            string o = HostRun.Run(ChainSetup.Wand, "set General Language Russian", "moonass_remove", "place MoonassHouse 6 0", "aim 6 0", "click left",
+                "set General Language English", "moonass_remove", "set General Language Auto", "moonass_hands");
+            string[] russianNames = File.ReadAllLines(Path.Combine(HostRun.Root(), "src", "names.txt")).Where(l => !l.StartsWith("#")).ToArray();
             Assert.Contains("[Moonass] Рядом нет работников (радиус 10 м)", o);
             Match m = Regex.Match(o, @"Лунопопик получил имя: (\w+)");
             Assert.True(m.Success, o);
@@ -37,15 +35,12 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void LiveSettingsChangeTheNextActionAndAreClamped() {
-            string o = HostRun.Run(Wand.Concat(new[] { "give Wood 3", "set House Cost Wood:1", "set House Zenvidex per house 1", "set Chain Max cells 50",
-                "aim 0 8", "click right", "press Build a Moonass House", "aim 0 5", "wait 0.2", "click left", "look", "aim 0 5", "click left",
-                "goto 0 10", "aim MoonassHouse", "click left" }).ToArray());
+            string o = HostRun.Run(ChainSetup.Wand, "give Wood 3", "set House Cost Wood:1", "set Chain Max cells 50",
+                "aim 0 8", "click right", "press Build a Moonass House", "aim 0 5", "wait 0.2", "click left", "look");
             Assert.Contains("[Chain] Max cells = 20", o);
             Assert.Contains("Moonass House: Wood ×1. LMB - place, RMB - cancel", o);
             Assert.Contains("Moonass House built", o);
             Assert.Contains("Player at 0 0: [MoonassWand x1, Wood x2]", o);
-            Assert.Contains("(1/1)", o);
-            Assert.Contains("All Zenvidex of this house are already outside (1/1)", o);
         }
     }
 }

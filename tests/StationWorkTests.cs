@@ -9,9 +9,6 @@ namespace Zenvidex.Tests
     // Jobs F5, F6, F8, F9 and F10 for stations: chains set with the wand, then the worker's work seen with `look`.
     public class StationWorkTests
     {
-        // Lines and line arrays (ChainSetup) in order.
-        private static string Run(params object[] parts) => HostRun.Run(HostRun.Lines(parts));
-
         // Zone lines: the centre picked with the aim at x z (ground or an object of the zone's kind), shrunk by wheel steps.
         private static string[] Zone(string label, string aim, params string[] wheel) =>
             new[] { "press Pick the center: " + label, "aim " + aim }.Concat(wheel).Append("click left").ToArray();
@@ -19,7 +16,7 @@ namespace Zenvidex.Tests
         [Fact]
         public void SmelterIsFedAndItsProductCarriedToAChest() {
             // Task 1 takes the smelter's output to chest B; task 2 feeds it from chest A. Copper lying 4 m off the output stays.
-            string o = Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 1", "store -3 5 Coal 3", "place smelter 3 5",
+            string o = HostRun.Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 1", "store -3 5 Coal 3", "place smelter 3 5",
                 "place piece_chest_wood 4 1", "place Copper 3 10.5", ChainSetup.OpenWindow(),
                 ChainSetup.PickSource(3, 5), ChainSetup.PickDestination(0, 4, 1), "press + Task (1/20)",
                 ChainSetup.SimpleTask(-3, 5, 3, 5), "wait 40", "look 15");
@@ -35,10 +32,10 @@ namespace Zenvidex.Tests
         [Fact]
         public void StationTakesOreUntilFullAndWaitsForMinStationSpace() {
             // Both ores share the smelter's 10 slots; no coal, so nothing smelts.
-            string o = Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 7", "store -3 5 TinOre 5", "place smelter 3 5",
+            string o = HostRun.Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 7", "store -3 5 TinOre 5", "place smelter 3 5",
                 "set Chain Min station space 5", ChainSetup.OpenWindow(), ChainSetup.SimpleTask(-3, 5, 3, 5), "wait 8", "look 10",
                 "set Chain Min station space 3", "wait 9", "look 10");
-            string[] half = o.Split("> set Chain Min station space 3");
+            string[] half = { HostRun.Before(o, "set Chain Min station space 3"), HostRun.After(o, "set Chain Min station space 3") };
             // 3 free slots are fewer than 5: the tin ore waits.
             Assert.Contains("put CopperOre x7 into the station", half[0]);
             Assert.Contains("\nsmelter at 3 5: fuel 0, queued 7", half[0]);
@@ -54,7 +51,7 @@ namespace Zenvidex.Tests
         [Fact]
         public void BushesArePickedAndTheirProduceCarried() {
             // Task 1: a bush zone (5 m round the bush at -3 7) for raspberries; task 2: the single bush at 5 6.
-            string o = Run("place RaspberryBush -3 7", "place RaspberryBush -6 6", "place RaspberryBush -12 8", "place RaspberryBush 5 6",
+            string o = HostRun.Run("place RaspberryBush -3 7", "place RaspberryBush -6 6", "place RaspberryBush -12 8", "place RaspberryBush 5 6",
                 "place Raspberry -1 11", "place Raspberry -3 14.5", "place piece_chest_wood 4 1", ChainSetup.OpenWindow(),
                 "choose 1 Bushes", Zone("radius 10 m", "-3 7", "wheel -1 shift"), "choose 3 Raspberries",
                 ChainSetup.PickDestination(0, 4, 1), "press + Task (1/20)", ChainSetup.SimpleTask(5, 6, 4, 1), "wait 30", "look 20");
@@ -82,7 +79,7 @@ namespace Zenvidex.Tests
         [Fact]
         public void FieldIsSownOneSeedPerCultivatedSpotInsideItsShape() {
             // A circle of radius 2 at -4 8 and a 2x2 m square at -9 8, on ground cultivated well beyond both.
-            string o = Run("cultivate -6.5 8 5", FieldChain(4, 30), "press + Destination (1/6)", "choose 6 Planting field", "choose 7 Square",
+            string o = HostRun.Run("cultivate -6.5 8 5", FieldChain(4, 30), "press + Destination (1/6)", "choose 6 Planting field", "choose 7 Square",
                 Zone("20x20 m", "-9 8", "wheel -1 shift", "wheel -1 shift", "wheel -1 shift", "wheel -1 shift"), "press Close",
                 "wait 30", "look 20");
             Assert.Contains("[window] task 1, destination 2: Field, zone 2x2 m", o);
@@ -100,10 +97,10 @@ namespace Zenvidex.Tests
         public void FieldUsesOnlyFreeCultivatedSpots() {
             // The circle has 13 spots; none is cultivated when the chain is set, then 5 are, and the player's own sapling
             // takes one. While the worker walks with 4 seeds, the player plants the other 4 himself.
-            string o = Run("place sapling_carrot -5 8", FieldChain(8, 30), "press Close", "wait 1", "cultivate -4 8 1.2", "wait 9",
+            string o = HostRun.Run("place sapling_carrot -5 8", FieldChain(8, 30), "press Close", "wait 1", "cultivate -4 8 1.2", "wait 9",
                 "place sapling_carrot -3 8", "place sapling_carrot -4 8", "place sapling_carrot -4 7", "place sapling_carrot -4 9",
                 "wait 25", "look 20");
-            Assert.Contains("Field: it needs cultivated ground inside the zone and seeds that have a sapling.", o.Split("> cultivate")[0]);
+            Assert.Contains("Field: it needs cultivated ground inside the zone and seeds that have a sapling.", HostRun.Before(o, "cultivate"));
             Assert.Contains("took CarrotSeeds x4 from the chest", o);
             Assert.Contains("cannot plant CarrotSeeds x4: all 5 cultivated spots are taken (planted, or a building is in the way)", o);
             Assert.Contains("returned CarrotSeeds x4 to the source chest", o);
@@ -119,7 +116,7 @@ namespace Zenvidex.Tests
             // (standing at 2 -2) plans while the first still carries its load to the nearer smelter.
             string[] Task(float x, float z) => ChainSetup.PickSource(x, z).Append("choose 3 Stations")
                 .Concat(Zone("radius 10 m", "3 5", "wheel -1 shift")).Append("press Close").ToArray();
-            string o = Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 10", "place piece_chest_wood 4.5 -2", "store 4.5 -2 CopperOre 10",
+            string o = HostRun.Run("place piece_chest_wood -3 5", "store -3 5 CopperOre 10", "place piece_chest_wood 4.5 -2", "store 4.5 -2 CopperOre 10",
                 "place smelter 3 5", "place smelter 6 5", "goto 2 -4", "moonass_spawn", "goto 0 0", ChainSetup.OpenWindow(), Task(-3, 5),
                 "aim 2 -2", "click left", Task(4.5f, -2), "wait 15", "look 10");
             Assert.Equal(2, Regex.Matches(o, @"\] (\w+): pair 1: put CopperOre x10 into the station").Select(m => m.Groups[1].Value).Distinct().Count());

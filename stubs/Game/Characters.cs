@@ -34,7 +34,7 @@ public class Character : MonoBehaviour, Hoverable {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetHoverName();
 
-    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
+    public string GetHoverName() => Localization.Text(m_name);
 
     // Gravity, plainly: a character above the ground lands on it.
     protected virtual void FixedUpdate() {
@@ -114,8 +114,6 @@ public class Player : Humanoid {
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
 
     public static List<Player> GetAllPlayers() => s_players;
-    internal static void ResetAll() { s_players.Clear(); m_localPlayer = null; }
-
     protected override void Awake() {
         base.Awake();
         s_players.Add(this);
@@ -191,14 +189,14 @@ public class Player : Humanoid {
         if (recipe == null) { message = "No recipe for " + itemPrefab; return false; }
         UpdateKnownRecipesList();
         string token = recipe.m_item.m_itemData.m_shared.m_name;
-        string shown = Localize(token);
+        string shown = Localization.Text(token);
         if (!m_knownRecipes.Contains(token)) { message = "Recipe not known: " + shown; return false; }
         var missing = new List<string>();
         foreach (Piece.Requirement req in recipe.m_resources) {
             if (req.m_resItem == null) continue;
             string name = req.m_resItem.m_itemData.m_shared.m_name;
             int have = m_inventory.CountItems(name);
-            if (have < req.m_amount) missing.Add(Localize(name) + " " + have + "/" + req.m_amount);
+            if (have < req.m_amount) missing.Add(Localization.Text(name) + " " + have + "/" + req.m_amount);
         }
         if (missing.Count > 0) { message = "Missing: " + string.Join(", ", missing); return false; }
         ItemDrop.ItemData made = Inventory.NewItem(itemPrefab, Math.Max(1, recipe.m_amount));
@@ -217,8 +215,6 @@ public class Player : Humanoid {
         Interactable i = target.GetComponentInParent<Interactable>();
         return i != null && i.UseItem(this, item);
     }
-
-    private static string Localize(string s) => Localization.instance != null ? Localization.instance.Localize(s) : s;
 }
 
 public class BaseAI : MonoBehaviour {

@@ -3,17 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public static class GameWorld {
-    // Builds a fresh world: the game's singletons, the base prefabs, the local player at x 0 z 0 and the camera.
+    // Builds the world: the game's singletons, the base prefabs, the local player at x 0 z 0 and the camera.
     public static Player Create(string playerName = "Player") {
-        Engine.Reset();
-        Heightmap.ResetAll();
-        PrivateArea.ResetAll();
-        EffectArea.ResetAll();
-        Player.ResetAll();
-        Menu.Visible = false;
-        InventoryGui.Visible = false;
-        ZNetView.m_forceDisableInit = false;
-
         ZNet.instance = new ZNet();
         ZDOMan.instance = new ZDOMan(NewId());
         ZNetScene.instance = new ZNetScene();
@@ -183,7 +174,7 @@ public static class GameWorld {
         nest.AddComponent<SpawnArea>();
         nest.AddComponent<Destructible>();
         nest.AddComponent<WearNTear>();
-        nest.AddComponent<HoverText>().m_text = "$enemy_greydwarfspawner";
+        nest.AddComponent<HoverText>();
         nest.AddComponent<DropOnDestroyed>();
         Word("enemy_greydwarfspawner", "Greydwarf nest");
 

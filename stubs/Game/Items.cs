@@ -17,9 +17,7 @@ public class HitData {
     }
 
     [Serializable]
-    public struct DamageTypes {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-    }
+    public struct DamageTypes { }
 }
 
 // An item lying in the world (and the item prefab ObjectDB knows).

@@ -120,28 +120,10 @@ public class Pickable : MonoBehaviour, Interactable {
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-// A sapling: after m_growTime on healthy ground it turns into its grown prefab.
+// A sapling and the prefab it grows into (it does not grow here).
 public class Plant : MonoBehaviour {
     public float m_growRadius = 0.5f;
-    public float m_growTime = 60f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
-    public bool m_needCultivatedGround = true;
-    private ZNetView m_nview;
-    private float m_plantTime;
-
-    private void Awake() {
-        m_nview = GetComponent<ZNetView>();
-        m_plantTime = Time.time;
-    }
-
-    private void Update() {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || Time.time - m_plantTime < m_growTime) return;
-        if (m_grownPrefabs.Length == 0 || m_grownPrefabs[0] == null) return;
-        Heightmap hm = Heightmap.FindHeightmap(transform.position);
-        if (m_needCultivatedGround && (hm == null || !hm.IsCultivated(transform.position))) return;
-        Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
-        ZNetScene.instance.Destroy(gameObject);
-    }
 }
 
 public class Piece : MonoBehaviour {
@@ -189,8 +171,7 @@ public class Heightmap : MonoBehaviour {
 
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
-    internal static void ResetAll() { s_heightmaps.Clear(); s_cultivated.Clear(); }
-
+    
     public static Heightmap FindHeightmap(Vector3 point) {
         foreach (Heightmap h in s_heightmaps) {
             Vector3 c = h.transform.position;
@@ -221,12 +202,10 @@ public class Heightmap : MonoBehaviour {
 public class PrivateArea : MonoBehaviour {
     private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
     public float m_radius = 10f;
-    public bool m_enabledByDefault = true;
     private Piece m_piece;
 
     private void Awake() { m_piece = GetComponent<Piece>(); s_allAreas.Add(this); }
     private void OnDestroy() => s_allAreas.Remove(this);
-    internal static void ResetAll() => s_allAreas.Clear();
 
     public long GetCreator() => m_piece != null ? m_piece.GetCreator() : 0L;
     public bool IsPermitted(long playerID) => playerID != 0L && playerID == GetCreator();
@@ -234,7 +213,7 @@ public class PrivateArea : MonoBehaviour {
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) {
         long id = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         foreach (PrivateArea a in s_allAreas) {
-            if (!a.m_enabledByDefault || !a.isActiveAndEnabled || a.IsPermitted(id)) continue;
+            if (!a.isActiveAndEnabled || a.IsPermitted(id)) continue;
             Vector3 d = a.transform.position - point;
             d.y = 0f;
             if (d.magnitude <= a.m_radius + radius) return false;
@@ -253,7 +232,6 @@ public class EffectArea : MonoBehaviour {
 
     private void Awake() => s_allAreas.Add(this);
     private void OnDestroy() => s_allAreas.Remove(this);
-    internal static void ResetAll() => s_allAreas.Clear();
 
     public static bool IsPointInsideArea(Vector3 point, Type type, float radius = 0f) {
         foreach (EffectArea a in s_allAreas) {
@@ -263,9 +241,7 @@ public class EffectArea : MonoBehaviour {
     }
 }
 
-public class HoverText : MonoBehaviour {
-    public string m_text = "";
-}
+public class HoverText : MonoBehaviour { }
 
 public class TombStone : MonoBehaviour { }
 public class Ship : MonoBehaviour { }

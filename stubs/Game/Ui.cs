@@ -111,9 +111,8 @@ public class GameCamera : MonoBehaviour {
         Follow();
     }
 
-    // Host helper: look at this point (until ClearAim); the camera keeps following the player.
+    // Host helper: look at this point; the camera keeps following the player.
     public void Aim(Vector3 point) { m_aimPoint = point; m_hasAim = true; Follow(); }
-    public void ClearAim() { m_hasAim = false; Follow(); }
 
     public void Follow() {
         Player p = Player.m_localPlayer;

@@ -69,7 +69,6 @@ namespace UnityEngine
         private Transform _transform;
         private bool _active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -93,7 +92,6 @@ namespace UnityEngine
             _active = value;
             Engine.ActiveChanged(this, was);
         }
-        public bool CompareTag(string t) => tag == t;
 
         internal IEnumerable<GameObject> Tree() {
             yield return this;
@@ -112,7 +110,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => Comps.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => Comps.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == type);
         public T[] GetComponents<T>() => Comps.Where(c => !c.Destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
@@ -132,11 +129,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>() {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
     }
 
     public class Component : Object
@@ -147,15 +139,12 @@ namespace UnityEngine
         public GameObject gameObject => GameObj;
         public Transform transform => GameObj?.transform;
         public override string name { get => GameObj?.name ?? ""; set { if (GameObj != null) GameObj.name = value; } }
-        public string tag => GameObj.tag;
-        public bool CompareTag(string t) => GameObj.tag == t;
         public T GetComponent<T>() => GameObj.GetComponent<T>();
         public Component GetComponent(Type t) => GameObj.GetComponent(t);
         public T[] GetComponents<T>() => GameObj.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GameObj.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => GameObj.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => GameObj.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => GameObj.GetComponentsInParent<T>();
     }
 
     public class Behaviour : Component
@@ -196,17 +185,6 @@ namespace UnityEngine
                 }
                 return _prefabRoot;
             }
-        }
-
-        public static void Reset() {
-            foreach (GameObject g in Roots.ToArray()) foreach (GameObject c in g.Tree().ToList()) {
-                c.Destroyed = true;
-                foreach (Component k in c.Comps) k.Destroyed = true;
-            }
-            Roots.Clear();
-            _prefabRoot = null;
-            EndOfFrame = null;
-            Time.time = 0f; Time.deltaTime = 0f; Time.frameCount = 0;
         }
 
         public static void Frame(float dt) {
@@ -306,7 +284,7 @@ namespace UnityEngine
             Transform st = src.transform;
             Transform tt = st is RectTransform sr ? new RectTransform {
                 anchorMin = sr.anchorMin, anchorMax = sr.anchorMax, anchoredPosition = sr.anchoredPosition, pivot = sr.pivot, sizeDelta = sr.sizeDelta } : new Transform();
-            var go = new GameObject(src.name, tt) { layer = src.layer, tag = src.tag };
+            var go = new GameObject(src.name, tt) { layer = src.layer };
             go.SetActiveSilently(src.activeSelf);
             tt.localPosition = st.localPosition; tt.localRotation = st.localRotation; tt.localScale = st.localScale;
             map[src] = go; map[st] = tt;
@@ -368,7 +346,7 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-        public static string GetString(string key, string def = "") => Values.TryGetValue(key, out string v) ? v : def;
+        // Nothing is stored here: every key gives its default.
+        public static string GetString(string key, string def = "") => def;
     }
 }

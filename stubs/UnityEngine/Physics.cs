@@ -10,7 +10,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Vector3 center;
         public virtual Bounds bounds => Box(center, Vector3.zero);
         protected Bounds Box(Vector3 c, Vector3 size) {
@@ -27,12 +26,6 @@ namespace UnityEngine
     {
         public Vector3 size = Vector3.one;
         public override Bounds bounds => Box(center, size);
-    }
-
-    public class SphereCollider : Collider
-    {
-        public float radius = 0.5f;
-        public override Bounds bounds => Box(center, Vector3.one * radius * 2f);
     }
 
     public class CapsuleCollider : Collider
@@ -76,15 +69,15 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
 
-        private static IEnumerable<Collider> All(int mask, QueryTriggerInteraction q) =>
+        private static IEnumerable<Collider> All(int mask) =>
             Object.FindObjectsByType<Collider>(FindObjectsSortMode.None)
-                .Where(c => c.Live && (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+                .Where(c => c.Live && (mask & 1 << c.gameObject.layer) != 0);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 dir, float maxDistance = Mathf.Infinity, int mask = DefaultRaycastLayers,
             QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
             dir = dir.normalized;
             var hits = new List<RaycastHit>();
-            foreach (Collider c in All(mask, q))
+            foreach (Collider c in All(mask))
                 if (RayBox(origin, dir, c.bounds, out float d, out Vector3 n) && d <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = d, point = origin + dir * d, normal = n });
             return hits.ToArray();
@@ -98,7 +91,7 @@ namespace UnityEngine
         }
 
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            All(mask, q).Where(c => (c.bounds.ClosestPoint(p) - p).sqrMagnitude <= r * r).ToArray();
+            All(mask).Where(c => (c.bounds.ClosestPoint(p) - p).sqrMagnitude <= r * r).ToArray();
 
         public static bool CheckSphere(Vector3 p, float r, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             OverlapSphere(p, r, mask, q).Length > 0;

@@ -83,16 +83,13 @@ namespace UnityEngine
     [Serializable]
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float h, Renderer[] r) { screenRelativeTransitionHeight = h; renderers = r; }
     }
 
     public class LODGroup : Component
     {
         public LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => lods;
-        public void SetLODs(LOD[] l) => lods = l;
     }
 
     public class Animator : Behaviour { }

@@ -17,7 +17,6 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Insert(Mathf.Clamp(i, 0, _parent.Children.Count), this); }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -55,7 +54,6 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }

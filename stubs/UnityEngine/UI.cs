@@ -16,7 +16,6 @@ namespace UnityEngine.Events {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { _calls.Add(call); }
-        public void RemoveAllListeners() { _calls.Clear(); }
 
         public void Invoke() {
             foreach (UnityAction call in _calls.ToArray()) {
@@ -30,7 +29,6 @@ namespace UnityEngine.Events {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { _calls.Add(call); }
-        public void RemoveAllListeners() { _calls.Clear(); }
 
         public void Invoke(T0 arg0) {
             foreach (UnityAction<T0> call in _calls.ToArray()) {
@@ -127,16 +125,10 @@ namespace UnityEngine.UI {
         public bool interactable = true;
         public UnityEvent onClick = new UnityEvent();
 
-        // For the host: a left click on an interactable, active button runs its listeners.
-        public void Press() {
-            if (interactable && isActiveAndEnabled) {
-                onClick.Invoke();
-            }
-        }
-
+        // A left click on an interactable, active button runs its listeners.
         public void OnPointerClick(PointerEventData eventData) {
-            if (eventData.button == PointerEventData.InputButton.Left) {
-                Press();
+            if (eventData.button == PointerEventData.InputButton.Left && interactable && isActiveAndEnabled) {
+                onClick.Invoke();
             }
         }
     }
