@@ -291,11 +291,11 @@ namespace Zenvidex
         {
             int n = 0;
             // Items are matched by their shared name, so all stacks of the same item type are
-            // summed.
+            // summed; equipped items are left out, as Consume never takes them.
             string name = drop.m_itemData.m_shared.m_name;
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
             {
-                if (it.m_shared.m_name == name) n += it.m_stack;
+                if (it.m_shared.m_name == name && !it.m_equipped) n += it.m_stack;
             }
             return n;
         }
