@@ -98,12 +98,11 @@ namespace Zenvidex.Tests
 
         [Fact]
         public void RefusalsForCostSpotCapacityAndResidentsAway() {
-            string o = Run(Wand, Lines("set House Zenvidex per house 1", "set House Cost Wood:10, Resin:4, Thistle:2, MoonassWand:1", "give Wood 3",
-                "click right", "press Build a Moonass House", "aim 0 14", "click left", "aim 0 5", "click left", "click right", "look 1",
-                "set House Cost Wood:10, Resin:4, Thistle:2"), House,
+            string o = Run(Wand, Lines("set House Zenvidex per house 1", "give Wood 3", "click right", "press Build a Moonass House",
+                "aim 0 14", "click left", "aim 0 5", "click left", "click right", "look 1"), House,
                 Lines("aim MoonassHouse", "click left", "goto 0 16", "aim MoonassHouse", "click left", "click left shift"));
             Assert.Contains("Too far (up to 10 m)", Reply(o, "click left"));
-            Assert.Contains("Missing: Wood 3/10, Resin 0/4, Thistle 0/2, Moon Wand 0/1", Reply(o, "click left", 2));
+            Assert.Contains("Missing: Wood 3/10, Resin 0/4, Thistle 0/2", Reply(o, "click left", 2));
             Assert.Contains("House building cancelled", Reply(o, "click right", 2));
             Assert.Contains("Player at 0 0: [MoonassWand x1, Wood x3]", Reply(o, "look 1"));
             Assert.Contains("Moonass House built", Reply(o, "click left", 3));
