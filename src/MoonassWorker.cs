@@ -125,8 +125,7 @@ namespace Zenvidex
         private const float BreakDelay = 5f;
 
         /// <summary>
-        /// ChainBroken does no checks during the first 20 s after Awake. TargetTick and BushTick
-        /// reuse the value as the 20 s limit for reaching an item or bush.
+        /// ChainBroken does no checks during the first 20 s after Awake.
         /// </summary>
         private const float BreakGrace = 20f;
 
@@ -136,8 +135,7 @@ namespace Zenvidex
         private const string SayRpc = "MoonassSay";
 
         /// <summary>
-        /// Upper bound in metres on how far ScanField walks from a field's centre. ChestPickTick
-        /// also compares its approach timer against this value.
+        /// Upper bound in metres on how far ScanField walks from a field's centre.
         /// </summary>
         private const float FieldMaxRadius = 25f;
 
@@ -2540,8 +2538,8 @@ namespace Zenvidex
                 {
                     space -= Incoming(d, sm, prefab);
                     // не идти ради пары штук: ждём, пока освободится хотя бы заданный минимум
-                    int need = IsFuel(sm, prefab) ? Mathf.FloorToInt(sm.m_maxFuel) : sm.m_maxOre;
-                    if (space < Mathf.Min(ZenvidexPlugin.MinStationSpace.Value, need))
+                    int capacity = IsFuel(sm, prefab) ? Mathf.FloorToInt(sm.m_maxFuel) : sm.m_maxOre;
+                    if (space < Mathf.Min(ZenvidexPlugin.MinStationSpace.Value, capacity))
                     {
                         return 0;
                     }
@@ -2574,12 +2572,12 @@ namespace Zenvidex
                 }
                 if (sm != null)
                 {
-                    bool fuelC = IsFuel(sm, prefab);
-                    if (fuelC != IsFuel(sm, carry))
+                    bool isFuel = IsFuel(sm, prefab);
+                    if (isFuel != IsFuel(sm, carry))
                     {
                         continue; // топливо и руда в станке считаются отдельно
                     }
-                    if (!fuelC && !IsOre(sm, carry))
+                    if (!isFuel && !IsOre(sm, carry))
                     {
                         continue;
                     }
@@ -2863,7 +2861,7 @@ namespace Zenvidex
             float dist = Vector3.Distance(transform.position, ch.transform.position);
             // The approach timer resets with ResetStuck. Once it passes the limit the pair is
             // blocked.
-            if (_stateTimer > FieldMaxRadius)
+            if (_stateTimer > 25f)
             {
                 ZenvidexPlugin.Log.LogWarning(
                     L.F("{0} {1}: cannot reach the source chest, skips the pair for 30 s", "{0} {1}: не может дойти до сундука-источника, пропускает пару на 30 с", Noun, Tag));
@@ -2962,7 +2960,7 @@ namespace Zenvidex
                 return;
             }
 
-            if (_stateTimer > BreakGrace || _stuckCount >= 3)
+            if (_stateTimer > 20f || _stuckCount >= 3)
             {
                 ZenvidexPlugin.Log.LogWarning(
                     L.F("{0} {1}: cannot reach {2}, skips it for 60 s", "{0} {1}: не может дойти до {2}, пропускает его на 60 с", Noun, Tag, PrefabName(_target.gameObject)));
@@ -3022,7 +3020,7 @@ namespace Zenvidex
                 return;
             }
             _stateTimer += dt;
-            if (_stateTimer > BreakGrace || _stuckCount >= 3)
+            if (_stateTimer > 20f || _stuckCount >= 3)
             {
                 ZenvidexPlugin.Log.LogWarning(
                     L.F("{0} {1}: cannot reach the bush {2}, skips it for 60 s", "{0} {1}: не может дойти до куста {2}, пропускает его на 60 с", Noun, Tag, PrefabName(_bush.gameObject)));
@@ -3039,7 +3037,7 @@ namespace Zenvidex
             _ai.StopMoving();
             string prefab = PrefabName(_bush.gameObject);
             // этот куст какое-то время не трогаем, пока он не обновился
-            _ignoreBush[_bush] = Time.time + CargoWaitLimit;
+            _ignoreBush[_bush] = Time.time + 15f;
             try
             {
                 if (_humanoid != null)
@@ -3211,18 +3209,18 @@ namespace Zenvidex
 
             if (c.IsArea)
             {
-                ChainCell cell = c;
+                ChainCell zone = c;
                 // A zone destination first tries the remembered single object. If that cannot take
                 // the load, the nearest object in the zone that can is remembered instead and the
                 // cached containers are dropped.
-                if (_hasCarryDest && !_carryDest.IsArea && Covers(cell, _carryDest))
+                if (_hasCarryDest && !_carryDest.IsArea && Covers(zone, _carryDest))
                 {
                     c = _carryDest;
                 }
                 // запомненный приёмник зоны не примет: выбираем в зоне другой
                 if (!_deliverReady && Time.time >= _nextDeliverTry
                     && (c.IsArea || DestCapacityOne(c, carry, stack, false) <= 0)
-                    && PickDest(cell, transform.position, carry, stack, false, default(ChainCell),
+                    && PickDest(zone, transform.position, carry, stack, false, default(ChainCell),
                         out ChainCell best, out _))
                 {
                     c = best;
@@ -4080,16 +4078,15 @@ namespace Zenvidex
                     routesRemoved += removed;
                     if (removed > 0)
                     {
-                        bool has = false;
+                        bool hasDest = false;
                         foreach (ChainRoute r in t.Routes)
                         {
-                            ChainCell d = r.Dst;
-                            if (d.IsSet)
+                            if (r.Dst.IsSet)
                             {
-                                has = true;
+                                hasDest = true;
                             }
                         }
-                        if (!has)
+                        if (!hasDest)
                         {
                             tasksRemoved++;
                             continue;
@@ -4430,8 +4427,7 @@ namespace Zenvidex
             }
             if (PickedField != null)
             {
-                object v = PickedField.GetValue(p);
-                if (v is bool && (bool)v)
+                if (PickedField.GetValue(p) is bool picked && picked)
                 {
                     return false;
                 }
@@ -4442,7 +4438,7 @@ namespace Zenvidex
         /// <summary>
         /// забрать вместе с предметом такие же, лежащие рядом, пока влезает в стопку
         /// </summary>
-        private int AbsorbNearby(ItemDrop main, string name, int have)
+        private int AbsorbNearby(ItemDrop main, string prefab, int have)
         {
             // Merges same-prefab, same-quality items within 3 m, whole stacks only and up to one
             // full stack, and destroys them. Example: main stack 30, stack size 50, neighbours of
@@ -4466,7 +4462,7 @@ namespace Zenvidex
                 {
                     continue;
                 }
-                if (PrefabName(it.gameObject) != name || it.m_itemData.m_quality != main.m_itemData.m_quality)
+                if (PrefabName(it.gameObject) != prefab || it.m_itemData.m_quality != main.m_itemData.m_quality)
                 {
                     continue;
                 }
@@ -4596,21 +4592,21 @@ namespace Zenvidex
             {
                 return IdOf(c);
             }
-            long u = z.GetLong(TagKey, 0L);
-            if (u == 0)
+            long tag = z.GetLong(TagKey, 0L);
+            if (tag == 0)
             {
                 if (!zn.IsOwner())
                 {
                     zn.ClaimOwnership();
                 }
-                while (u == 0)
+                while (tag == 0)
                 {
-                    u = ((long)UnityEngine.Random.Range(int.MinValue, int.MaxValue) << 32)
+                    tag = ((long)UnityEngine.Random.Range(int.MinValue, int.MaxValue) << 32)
                         ^ (uint)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
                 }
-                z.Set(TagKey, u);
+                z.Set(TagKey, tag);
             }
-            return TagPrefix + u;
+            return TagPrefix + tag;
         }
 
         /// <summary>

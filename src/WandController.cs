@@ -283,10 +283,10 @@ namespace Zenvidex {
             }
             // RMB on the aim at a Moonass house: recall the nearest one instead of opening the menu
             if (canAct && ZInput.GetButtonDown("Block")) {
-                if (Aim(player, out var tabHit)) {
-                    MoonassHouse houseTab = tabHit.collider.GetComponentInParent<MoonassHouse>();
-                    if (houseTab != null) {
-                        player.Message(MessageHud.MessageType.Center, houseTab.RecallNearest());
+                if (Aim(player, out var hit)) {
+                    MoonassHouse house = hit.collider.GetComponentInParent<MoonassHouse>();
+                    if (house != null) {
+                        player.Message(MessageHud.MessageType.Center, house.RecallNearest());
                         return;
                     }
                 }
@@ -336,7 +336,7 @@ namespace Zenvidex {
                 if (shift) {
                     worker.ClearChain();
                     p.Message(MessageHud.MessageType.Center,
-                        L.F("{0}: chain reset", "{0}: цепочка сброшена", (object)worker.Tag));
+                        L.F("{0}: chain reset", "{0}: цепочка сброшена", worker.Tag));
                 } else {
                     // Snapshot taken before any edit; AcceptPhrase speaks only if the chain text
                     // has changed from this snapshot.
@@ -585,7 +585,6 @@ namespace Zenvidex {
             ChainCell wanted = GetCell(_pickRef);
             bool area = wanted.IsArea;
             CellKind wantedKind = wanted.Kind;
-            bool isFirstSource = _pickRef.Slot == SlotSrc;
             bool forSrc = _pickRef.Slot == SlotSrc;
             // Read before the cell is changed, so a zone moved to a new spot keeps the size the
             // wheel set.
@@ -618,7 +617,7 @@ namespace Zenvidex {
                         why = L.T("No access: someone else's protected area is here", "Нет доступа: здесь чужая защищённая зона");
                     }
                     Say(why);
-                    ZenvidexPlugin.Log.LogInfo(L.F("[window] zone not placed. {0}", "[окно] зона не поставлена. {0}", (object)why));
+                    ZenvidexPlugin.Log.LogInfo(L.F("[window] zone not placed. {0}", "[окно] зона не поставлена. {0}", why));
                     return;
                 }
                 c.Kind = wantedKind;
@@ -631,20 +630,20 @@ namespace Zenvidex {
                 // A missed object click only shows a hint and keeps picking active, so the player
                 // can try again.
                 if (picked == null) {
-                    Say(isFirstSource
+                    Say(forSrc
                         ? L.T("Aim at a chest, station or plant", "Наведите прицел на сундук, станок или растение")
                         : L.T("Aim at a chest or station", "Наведите прицел на сундук или станок"));
                     return;
                 }
                 // Plants are accepted only as a task's source; a destination or a check has to be
                 // a chest or a station.
-                if (pickedKind == CellKind.Bush && !isFirstSource) {
+                if (pickedKind == CellKind.Bush && !forSrc) {
                     Say(L.T("A plant can only be a source. Pick a chest or a station", "Растение может быть только источником. Укажите сундук или станок"));
                     return;
                 }
                 if (!MoonassWorker.PlayerHasAccess(picked, out why)) {
                     Say(why);
-                    ZenvidexPlugin.Log.LogInfo(L.F("[window] object not picked. {0}", "[окно] объект не выбран. {0}", (object)why));
+                    ZenvidexPlugin.Log.LogInfo(L.F("[window] object not picked. {0}", "[окно] объект не выбран. {0}", why));
                     return;
                 }
                 Pickable pickable = picked as Pickable;
@@ -696,27 +695,27 @@ namespace Zenvidex {
                 List<ChainTask> tasks = w.GetTasks();
                 var drawn = new HashSet<string>();
                 for (int i = 0; i < tasks.Count; i++) {
-                    ChainTask tp = tasks[i];
+                    ChainTask task = tasks[i];
                     // With the window open, tasks other than the selected one are drawn faint
                     // (alpha 0.35); with the window closed, all tasks are drawn at full strength.
                     float alpha = _panel != null && i != _sel ? 0.35f : 0.95f;
-                    if (tp.Src.IsSet) {
-                        DrawEnd(tp.Src, WithAlpha(SrcColor, alpha), 1.5f, drawn);
+                    if (task.Src.IsSet) {
+                        DrawEnd(task.Src, WithAlpha(SrcColor, alpha), 1.5f, drawn);
                     }
                     // A check is drawn only when it has both a position and a condition, because a
                     // check without a condition does nothing.
-                    if (tp.Guard.IsSet && tp.Guard.Cond != CellCond.None) {
-                        DrawEnd(tp.Guard, WithAlpha(GuardColor, alpha), 1.2f, drawn);
+                    if (task.Guard.IsSet && task.Guard.Cond != CellCond.None) {
+                        DrawEnd(task.Guard, WithAlpha(GuardColor, alpha), 1.2f, drawn);
                     }
-                    foreach (ChainRoute rt in tp.Routes) {
+                    foreach (ChainRoute rt in task.Routes) {
                         if (!rt.Dst.IsSet) {
                             continue;
                         }
                         DrawEnd(rt.Dst, WithAlpha(DstColor, alpha), 1f, drawn);
                         // The line starts faint at the source and gets stronger toward the
                         // destination, 1.2 m above both ends.
-                        if (tp.Src.IsSet) {
-                            _rings.DrawLine(tp.Src.Pos + Vector3.up * 1.2f, rt.Dst.Pos + Vector3.up * 1.2f,
+                        if (task.Src.IsSet) {
+                            _rings.DrawLine(task.Src.Pos + Vector3.up * 1.2f, rt.Dst.Pos + Vector3.up * 1.2f,
                                 WithAlpha(SrcColor, alpha * 0.3f), WithAlpha(DstColor, alpha));
                         }
                     }
@@ -1079,11 +1078,11 @@ namespace Zenvidex {
             }
             ChainCell c = GetCell(r);
             float step = (ZInput.GetButton("AltPlace") ? 5f : 1f) * (c.Square ? 0.5f : 1f);
-            float nv = Mathf.Clamp((c.Square ? Mathf.Round(c.Radius * 2f) / 2f : Mathf.Round(c.Radius)) + (wheel > 0f ? step : -step), MinRadiusOf(c), MaxRadius);
-            if (Mathf.Approximately(nv, c.Radius)) {
+            float newRadius = Mathf.Clamp((c.Square ? Mathf.Round(c.Radius * 2f) / 2f : Mathf.Round(c.Radius)) + (wheel > 0f ? step : -step), MinRadiusOf(c), MaxRadius);
+            if (Mathf.Approximately(newRadius, c.Radius)) {
                 return false;
             }
-            c.Radius = nv;
+            c.Radius = newRadius;
             SetCell(r, c);
             SaveCells();
             return true;
@@ -1195,25 +1194,25 @@ namespace Zenvidex {
                 new Vector2(ColCondX, row), ColCondW, RowH, () => AddRoute(ti));
             // with routes for specific items, an empty item means "everything else"
             bool haveSpecific = false;
-            foreach (ChainRoute sp in t.Routes) {
-                if (!string.IsNullOrEmpty(sp.Item)) {
+            foreach (ChainRoute route in t.Routes) {
+                if (!string.IsNullOrEmpty(route.Item)) {
                     haveSpecific = true;
                 }
             }
             for (int k = 0; k < t.Routes.Count; k++) {
                 int rk = k;
-                Ref rr = new Ref(ti, rk);
-                ChainRoute row2 = t.Routes[rk];
+                Ref dstRef = new Ref(ti, rk);
+                ChainRoute route = t.Routes[rk];
                 // Example: with three destinations the rows sit at -295, -345 and -395, and the
                 // check row at -450.
                 float y = -295f - k * 50f;
                 // the text of the dropdown's "any" entry (the route's own item is an entry of its own)
                 string itemText = haveSpecific ? L.T("Everything else", "Всё остальное") : L.T("Any item", "Любой предмет");
                 AddRouteItemDropdown(gm, t, rk, itemText, new Vector2(ColLabelX, y));
-                AddModeDropdown(gm, rr, y);
-                _objTexts[rr.Code] = AddButton(gm, ObjectText(row2.Dst, p), new Vector2(ColObjX, y), ColObjW, RowH,
-                    () => StartPicking(rr));
-                AddButton(gm, MoonassChain.CondText(row2.Dst), new Vector2(ColCondX, y), ColCondW, RowH, () => OpenCond(rr));
+                AddModeDropdown(gm, dstRef, y);
+                _objTexts[dstRef.Code] = AddButton(gm, ObjectText(route.Dst, p), new Vector2(ColObjX, y), ColObjW, RowH,
+                    () => StartPicking(dstRef));
+                AddButton(gm, MoonassChain.CondText(route.Dst), new Vector2(ColCondX, y), ColCondW, RowH, () => OpenCond(dstRef));
                 AddButton(gm, "×", new Vector2(ColDelX, y), ColDelW, RowH, () => RemoveRoute(ti, rk));
             }
             // проверка задачи
@@ -1417,7 +1416,7 @@ namespace Zenvidex {
                 itemText.verticalOverflow = VerticalWrapMode.Truncate;
                 itemText.alignment = TextAnchor.MiddleLeft;
             }
-            float rowH = Mathf.Max(ColDelW, Mathf.Min(fontSize, ItemMax) + 14f);
+            float rowH = Mathf.Max(30f, Mathf.Min(fontSize, ItemMax) + 14f);
             int longest = 0;
             foreach (string s in options) {
                 if (s != null && s.Length > longest) {
@@ -1828,18 +1827,18 @@ namespace Zenvidex {
                 if (cands.Count == 0) {
                     AddText(gm, L.T("No items: put an item into the object or take it into your inventory.",
                         "Нет предметов: положите предмет в объект или возьмите его в инвентарь."),
-                        new Vector2(0f, -200f), 20, Color.white, 620, AimDistance);
+                        new Vector2(0f, -200f), 20, Color.white, 620, 60);
                 } else {
                     // поиск по названию (как в окне предметов): выпадающий список длинный
-                    string ft = (_condFilter ?? "").Trim();
+                    string filter = (_condFilter ?? "").Trim();
                     // An item matches when its shown label contains the search text (culture
                     // rules, case-insensitive) or its prefab name contains it (ordinal,
                     // case-insensitive).
-                    List<string> view = ft == ""
+                    List<string> view = filter == ""
                         ? cands
-                        : cands.Where(n => MoonassChain.ItemLabel(n).IndexOf(ft, StringComparison.CurrentCultureIgnoreCase) >= 0
-                            || n.IndexOf(ft, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-                    AddSearch(gm, new Vector2(RowH, -152f), 380f, 36f, _condFilter ?? "", s => { _condFilter = s ?? ""; _rebuild = true; });
+                        : cands.Where(n => MoonassChain.ItemLabel(n).IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0
+                            || n.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                    AddSearch(gm, new Vector2(40f, -152f), 380f, 36f, _condFilter ?? "", s => { _condFilter = s ?? ""; _rebuild = true; });
                     AddText(gm, L.F("Found: {0} of {1}", "Найдено: {0} из {1}", view.Count, cands.Count), new Vector2(-245f, -152f), 16, Color.white, 150, 36);
                     if (view.Count == 0) {
                         AddText(gm, L.T("Nothing matches the search.", "По поиску ничего нет."),
@@ -1849,7 +1848,7 @@ namespace Zenvidex {
                         string keep = view.Contains(_browse) ? _browse : c.Item;
                         // True when a search hides the item to show. The list then opens on a
                         // "choose" placeholder while the icon still shows the hidden item.
-                        bool hidden = ft != "" && !view.Contains(keep);
+                        bool hidden = filter != "" && !view.Contains(keep);
                         int index = Mathf.Max(0, view.IndexOf(keep));
                         string preview = hidden && !string.IsNullOrEmpty(keep) ? keep : view[index];
                         // A hidden item skips the non-stackable warning, because no list entry is
@@ -1857,17 +1856,17 @@ namespace Zenvidex {
                         bool goOn = hidden || MoonassWorker.MaxStackOf(preview) > 1;
                         // icon to the left of the list
                         AddIcon(MoonassChain.ItemIcon(preview), new Vector2(-215f, -200f), 48f);
-                        var opts2 = new List<string>();
+                        var itemLabels = new List<string>();
                         if (hidden) {
-                            opts2.Add(L.T("Choose from the found items...", "Выберите из найденных..."));
+                            itemLabels.Add(L.T("Choose from the found items...", "Выберите из найденных..."));
                         }
                         foreach (string x in view) {
-                            opts2.Add(FavLabel(x));
+                            itemLabels.Add(FavLabel(x));
                         }
                         // Placeholder offset: with it, option 1 is view[0]; without it, option 0
                         // is view[0].
                         int shift = hidden ? 1 : 0;
-                        AddDropdown(gm, opts2, hidden ? 0 : index, new Vector2(ColDelW, -200), 400f, 50f, 20,
+                        AddDropdown(gm, itemLabels, hidden ? 0 : index, new Vector2(30f, -200), 400f, 50f, 20,
                             i => { if (i - shift >= 0) PickBrowseItem(view, i - shift); },
                             i => { if (i - shift >= 0 && i - shift < view.Count) ToggleFav(view[i - shift]); });
                         // The warning appears when the shown item does not stack. It also says
@@ -1910,8 +1909,7 @@ namespace Zenvidex {
             ChainCell c = GetCell(_condRef);
             c.Cond = cond;
             if (UsesItem(cond) && c.Item == "") {
-                int sslot = _condRef.Slot;
-                foreach (string n in Candidates(c, sslot)) {
+                foreach (string n in Candidates(c, _condRef.Slot)) {
                     if (MoonassWorker.MaxStackOf(n) > 1) {
                         c.Item = n; // the first stackable candidate
                         break;
@@ -1977,8 +1975,8 @@ namespace Zenvidex {
             if (!ValidRef(r)) {
                 return;
             }
-            ChainCell srcc = _tasks[r.Task].Src;
-            if (!srcc.IsSet) {
+            ChainCell src = _tasks[r.Task].Src;
+            if (!src.IsSet) {
                 Say(L.T("Pick the source first", "Сначала укажите источник"));
                 return;
             }
@@ -1988,8 +1986,8 @@ namespace Zenvidex {
             _itemFilter = "";
             // already chosen items stay in the list even if the source no longer has them
             if (mode == ItemMode.Filter) {
-                _itemList = FullList(srcc, true, true);
-                foreach (string n in SplitList(srcc.Items)) {
+                _itemList = FullList(src, true, true);
+                foreach (string n in SplitList(src.Items)) {
                     AddName(_itemList, n);
                 }
             } else {
@@ -2045,9 +2043,9 @@ namespace Zenvidex {
                     Plant plant = prefab.GetComponent<Plant>();
                     if (plant != null && plant.m_grownPrefabs != null) {
                         foreach (GameObject t in plant.m_grownPrefabs) {
-                            Pickable tr = t != null ? t.GetComponent<Pickable>() : null;
-                            if (tr != null && tr.m_itemPrefab != null) {
-                                AddName(harvest, tr.m_itemPrefab.name);
+                            Pickable pickable = t != null ? t.GetComponent<Pickable>() : null;
+                            if (pickable != null && pickable.m_itemPrefab != null) {
+                                AddName(harvest, pickable.m_itemPrefab.name);
                             }
                         }
                     }
@@ -2152,12 +2150,12 @@ namespace Zenvidex {
                 _itemPage = 0; // a new search starts from the first page
                 _rebuild = true;
             });
-            AddText(gm, L.F("Found: {0} of {1}", "Найдено: {0} из {1}", shown.Count, _itemList.Count), new Vector2(ColLabelW, -88f), 18, Color.white, 300, 36);
+            AddText(gm, L.F("Found: {0} of {1}", "Найдено: {0} из {1}", shown.Count, _itemList.Count), new Vector2(160f, -88f), 18, Color.white, 300, 36);
             if (shown.Count == 0) {
                 AddText(gm, _itemList.Count == 0
                         ? L.T("No items found: put an item into the source or take it into your inventory.", "Предметов не найдено: положите предмет в источник или возьмите его в инвентарь.")
                         : L.T("Nothing matches the search.", "По поиску ничего нет."),
-                    new Vector2(0f, -250f), 20, Color.white, 700, AimDistance);
+                    new Vector2(0f, -250f), 20, Color.white, 700, 60);
             }
             for (int k = 0; k < ItemsPerPage; k++) {
                 int idx = _itemPage * ItemsPerPage + k;
@@ -2189,9 +2187,9 @@ namespace Zenvidex {
             if (filter) {
                 // Clearing the list means the source gives all its items.
                 AddButton(gm, L.T("All items", "Все предметы"), new Vector2(-200f, -560f), 300f, 46f, () => {
-                    ChainCell svc = _tasks[_itemRef.Task].Src;
-                    svc.Items = "";
-                    _tasks[_itemRef.Task].Src = svc;
+                    ChainCell src = _tasks[_itemRef.Task].Src;
+                    src.Items = "";
+                    _tasks[_itemRef.Task].Src = src;
                     SaveCells();
                     BuildItems();
                 });
@@ -2239,14 +2237,14 @@ namespace Zenvidex {
                 if (!checks.Remove(name)) {
                     checks.Add(name);
                 }
-                ChainCell svc = t.Src;
-                svc.Items = string.Join(",", checks.ToArray());
+                ChainCell src = t.Src;
+                src.Items = string.Join(",", checks.ToArray());
                 // an item list replaces an item condition of the source
-                if (svc.Items != "" && UsesItem(svc.Cond)) {
-                    svc.Cond = CellCond.None;
-                    svc.Item = "";
+                if (src.Items != "" && UsesItem(src.Cond)) {
+                    src.Cond = CellCond.None;
+                    src.Item = "";
                 }
-                t.Src = svc;
+                t.Src = src;
                 SaveCells();
                 BuildItems();
             } else {
@@ -2330,8 +2328,8 @@ namespace Zenvidex {
             }
             string name = L.T("Chain ", "Цепочка ") + id;
             p.m_customData[SavedPrefix + id] = name + "\n" + MoonassChain.FormatTasks(_tasks);
-            ZenvidexPlugin.Log.LogInfo(L.F("[window] chain saved: \"{0}\", tasks {1}", "[окно] цепочка сохранена: «{0}», задач {1}", (object)name, _tasks.Count));
-            Say(L.F("Saved: \"{0}\"", "Сохранено: «{0}»", (object)name));
+            ZenvidexPlugin.Log.LogInfo(L.F("[window] chain saved: \"{0}\", tasks {1}", "[окно] цепочка сохранена: «{0}», задач {1}", name, _tasks.Count));
+            Say(L.F("Saved: \"{0}\"", "Сохранено: «{0}»", name));
             BuildChain();
         }
 
@@ -2404,8 +2402,8 @@ namespace Zenvidex {
                 _tasks.AddRange(chain.Tasks);
                 _sel = at; // the added chain is shown right away
                 SaveCells();
-                ZenvidexPlugin.Log.LogInfo(L.F("[window] loaded \"{0}\": tasks {1}", "[окно] загружена «{0}»: задач {1}", (object)chain.Name, chain.Tasks.Count));
-                Say(L.F("Added: \"{0}\"", "Добавлено: «{0}»", (object)chain.Name));
+                ZenvidexPlugin.Log.LogInfo(L.F("[window] loaded \"{0}\": tasks {1}", "[окно] загружена «{0}»: задач {1}", chain.Name, chain.Tasks.Count));
+                Say(L.F("Added: \"{0}\"", "Добавлено: «{0}»", chain.Name));
                 BackToChain();
                 break;
             }
