@@ -67,11 +67,11 @@ namespace Zenvidex
             public string NomPl { get { return Karlan ? L.T("Karlans", "Карланы") : L.T("Zenvidex", "Лунопопики"); } }
         }
 
-        internal static readonly Kind Moonass = new Kind
+        internal static readonly Kind MoonassKind = new Kind
         {
             Karlan = false,
             HousePrefab = PrefabName,
-            Worker = "Moonass",
+            Worker = ZenvidexPlugin.PrefabName,
             Cost = () => ZenvidexPlugin.HouseCost.Value,
             Capacity = () => Mathf.Max(1, ZenvidexPlugin.HouseCapacity.Value),
             Scale = () => Mathf.Clamp(ZenvidexPlugin.HouseScale.Value, 0.3f, 2f)
@@ -80,20 +80,20 @@ namespace Zenvidex
         {
             Karlan = true,
             HousePrefab = KarlanPrefabName,
-            Worker = "Karlan",
+            Worker = ZenvidexPlugin.KarlanPrefabName,
             Cost = () => ZenvidexPlugin.KarlanCost.Value,
             Capacity = () => Mathf.Max(1, ZenvidexPlugin.KarlanCapacity.Value),
             Scale = () => Mathf.Clamp(ZenvidexPlugin.KarlanHouseScale.Value, 0.3f, 2f)
         };
 
-        internal static Kind KindOf(bool karlan) { return karlan ? KarlanKind : Moonass; }
+        internal static Kind KindOf(bool karlan) { return karlan ? KarlanKind : MoonassKind; }
 
         /// <summary>
         /// The kind comes from the object name: instances like "KarlanHouse(Clone)" and the
         /// "KarlanHouseGhost" preview both start with the prefab name, and every other name counts
         /// as a Moonass house.
         /// </summary>
-        internal Kind K { get { return gameObject.name.StartsWith(KarlanPrefabName) ? KarlanKind : Moonass; } }
+        internal Kind HouseKind { get { return gameObject.name.StartsWith(KarlanPrefabName) ? KarlanKind : MoonassKind; } }
 
         private void OnEnable()
         {
@@ -129,7 +129,7 @@ namespace Zenvidex
 
         internal void ApplyScale()
         {
-            Kind k = K;
+            Kind k = HouseKind;
             transform.localScale = (k.Karlan ? _karlanBaseScale : _baseScale) * k.Scale();
         }
 
@@ -138,7 +138,7 @@ namespace Zenvidex
         /// </summary>
         internal static float Scale
         {
-            get { return Moonass.Scale(); }
+            get { return MoonassKind.Scale(); }
         }
 
         internal static void ApplyScaleAll()
@@ -361,8 +361,8 @@ namespace Zenvidex
             }
             // When the player has no placement cost, nothing is consumed and an empty cost is
             // recorded, so dismantling this house later refunds nothing.
-            bool fee = NoCost(p);
-            if (!fee)
+            bool free = NoCost(p);
+            if (!free)
             {
                 Consume(p.GetInventory(), cost);
             }
@@ -371,10 +371,10 @@ namespace Zenvidex
             MoonassHouse mh = go.GetComponent<MoonassHouse>();
             if (mh != null)
             {
-                mh.Init(p, fee ? "" : kind.Cost());
+                mh.Init(p, free ? "" : kind.Cost());
             }
             ok = true;
-            ZenvidexPlugin.Log.LogInfo(L.F("{0} placed at {1}", "{0} поставлен в {1}", kind.Display, pos) + (fee ? L.T(" (no cost)", " (без затрат)") : ""));
+            ZenvidexPlugin.Log.LogInfo(L.F("{0} placed at {1}", "{0} поставлен в {1}", kind.Display, pos) + (free ? L.T(" (no cost)", " (без затрат)") : ""));
             return kind.Display + L.T(" built", " построен");
         }
 
@@ -404,7 +404,7 @@ namespace Zenvidex
             List<long> alive = AliveMembers(true);
             if (alive.Count > 0)
             {
-                return L.F("First return the {0} to the house: RMB on the house ({1} left)", "Сначала верните {0} в дом: ПКМ на доме (осталось {1})", K.GenPl, alive.Count);
+                return L.F("First return the {0} to the house: RMB on the house ({1} left)", "Сначала верните {0} в дом: ПКМ на доме (осталось {1})", HouseKind.GenPl, alive.Count);
             }
             _nview.ClaimOwnership();
 
@@ -446,7 +446,7 @@ namespace Zenvidex
                 }
             }
 
-            string name = K.Display;
+            string name = HouseKind.Display;
             ZenvidexPlugin.Log.LogInfo(L.F("{0} dismantled at {1}", "{0} разобран в {1}", name, transform.position));
             ZNetScene.instance.Destroy(gameObject);
             return name + L.T(" dismantled", " разобран") + (cost.Count > 0 ? L.T(", resources returned", ", ресурсы возвращены") : "");
@@ -504,7 +504,7 @@ namespace Zenvidex
             HashSet<long> set = new HashSet<long>();
             try
             {
-                foreach (string prefab in new string[] { Moonass.Worker, KarlanKind.Worker })
+                foreach (string prefab in new string[] { MoonassKind.Worker, KarlanKind.Worker })
                 {
                     ZdoBuffer.Clear();
                     int cursor = 0;
@@ -517,7 +517,7 @@ namespace Zenvidex
                     }
                     foreach (ZDO zdo in ZdoBuffer)
                     {
-                        long uid = (zdo != null) ? zdo.GetLong("moonass_uid", 0L) : 0;
+                        long uid = (zdo != null) ? zdo.GetLong(MoonassWorker.UidKey, 0L) : 0;
                         if (uid != 0) set.Add(uid);
                     }
                 }
@@ -549,13 +549,13 @@ namespace Zenvidex
             return list;
         }
 
-        private int Capacity { get { return K.Capacity(); } }
+        private int Capacity { get { return HouseKind.Capacity(); } }
 
         // Призвать одного, пока снаружи меньше вместимости дома.
         internal string Summon(Player p)
         {
             if (_nview == null || !_nview.IsValid()) return L.T("The house is unavailable", "Дом недоступен");
-            Kind kind = K;
+            Kind kind = HouseKind;
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(kind.Worker) : null;
             if (prefab == null) return L.F("The {0} prefab was not found (see the log)", "Префаб {0} не найден (см. лог)", kind.Gen);
 
@@ -613,7 +613,7 @@ namespace Zenvidex
             int cap = Capacity;
             if (alive.Count == 0)
             {
-                return L.F("All {0} of this house are at home (0/{1}). LMB summons one", "Все {0} этого дома дома (0/{1}). ЛКМ — призвать", K.NomPl, cap);
+                return L.F("All {0} of this house are at home (0/{1}). LMB summons one", "Все {0} этого дома дома (0/{1}). ЛКМ — призвать", HouseKind.NomPl, cap);
             }
 
             HashSet<long> mine = new HashSet<long>(alive);
@@ -626,7 +626,7 @@ namespace Zenvidex
             {
                 ZNetView wv = w.GetComponent<ZNetView>();
                 if (wv == null || !wv.IsValid()) continue;
-                long uid = wv.GetZDO().GetLong("moonass_uid", 0L);
+                long uid = wv.GetZDO().GetLong(MoonassWorker.UidKey, 0L);
                 if (uid == 0 || !mine.Contains(uid)) continue;
                 float d = (w.transform.position - transform.position).sqrMagnitude;
                 if (d < best)
@@ -641,10 +641,10 @@ namespace Zenvidex
             // case nothing is recalled and the list stays as it is.
             if (nearest == null)
             {
-                return L.F("The {0} of this house are far away ({1}/{2}). Come closer to them", "{0} этого дома далеко ({1}/{2}). Подойдите к ним ближе", K.NomPl, alive.Count, cap);
+                return L.F("The {0} of this house are far away ({1}/{2}). Come closer to them", "{0} этого дома далеко ({1}/{2}). Подойдите к ним ближе", HouseKind.NomPl, alive.Count, cap);
             }
 
-            Kind kind = K;
+            Kind kind = HouseKind;
             string worker = nearest.Tag;
             nearest.Remove(this);
             MoonassSpeech.Show(gameObject, MoonassSpeech.Pick(MoonassPhrase.Recall, kind.Karlan), 2f);
@@ -662,15 +662,15 @@ namespace Zenvidex
         private Vector3 GroundAt(Vector3 p)
         {
             Vector3 origin = new Vector3(p.x, p.y + 5f, p.z);
-            float best = float.NaN;
+            float groundY = float.NaN;
             float dist = float.MaxValue;
             int mask = LayerMask.GetMask("terrain", "static_solid", "piece", "Default");
             foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, 15f, mask, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || hit.collider.transform.IsChildOf(transform)) continue;
-                if (hit.distance < dist) { dist = hit.distance; best = hit.point.y; }
+                if (hit.distance < dist) { dist = hit.distance; groundY = hit.point.y; }
             }
-            if (!float.IsNaN(best)) p.y = best;
+            if (!float.IsNaN(groundY)) p.y = groundY;
             return p + Vector3.up * 0.3f;
         }
 
@@ -723,7 +723,7 @@ namespace Zenvidex
             }
             catch (Exception ex)
             {
-                ZenvidexPlugin.Log.LogWarning(L.F("{0}: the lost-and-found store could not be read: ", "{0}: склад потерянного не прочитан: ", K.Display) + ex.Message);
+                ZenvidexPlugin.Log.LogWarning(L.F("{0}: the lost-and-found store could not be read: ", "{0}: склад потерянного не прочитан: ", HouseKind.Display) + ex.Message);
             }
             return inv;
         }
@@ -731,17 +731,17 @@ namespace Zenvidex
         private void SaveLost(Inventory inv)
         {
             if (_nview == null || !_nview.IsValid()) return;
-            string outStr = "";
+            string encoded = "";
             // An empty store is written as an empty string, which lets LoadLost and LostCount
             // return early without decoding.
             if (inv.GetAllItems().Count > 0)
             {
                 ZPackage pkg = new ZPackage();
                 inv.Save(pkg);
-                outStr = pkg.GetBase64();
+                encoded = pkg.GetBase64();
             }
             _nview.ClaimOwnership();
-            _nview.GetZDO().Set(LostKey, outStr);
+            _nview.GetZDO().Set(LostKey, encoded);
         }
 
         // Положить потерянный предмет на склад дома. false — склад полон или предмет не влез.
@@ -753,7 +753,7 @@ namespace Zenvidex
             // untouched.
             if (!inv.CanAddItem(item) || !inv.AddItem(item)) return false;
             SaveLost(inv);
-            ZenvidexPlugin.Log.LogInfo(L.F("{0} at {1}: {2} x{3} put into the lost-and-found store", "{0} в {1}: на склад потерянного положен {2} x{3}", K.Display, transform.position, item.m_dropPrefab != null ? item.m_dropPrefab.name : null, item.m_stack));
+            ZenvidexPlugin.Log.LogInfo(L.F("{0} at {1}: {2} x{3} put into the lost-and-found store", "{0} в {1}: на склад потерянного положен {2} x{3}", HouseKind.Display, transform.position, item.m_dropPrefab != null ? item.m_dropPrefab.name : null, item.m_stack));
             return true;
         }
 
@@ -808,7 +808,7 @@ namespace Zenvidex
             user.Message(MessageHud.MessageType.Center, rest == 0
                 ? L.T("You took the lost items", "Вы забрали потерянные предметы")
                 : moved == 0 ? L.T("Inventory is full", "Инвентарь полон") : L.F("Inventory is full: stacks left in the house: {0}", "Инвентарь полон: в доме осталось стопок: {0}", rest));
-            ZenvidexPlugin.Log.LogInfo(L.F("{0} at {1}: stacks taken from the store: {2}, left: {3}", "{0} в {1}: со склада забрано стопок {2}, осталось {3}", K.Display, transform.position, moved, rest));
+            ZenvidexPlugin.Log.LogInfo(L.F("{0} at {1}: stacks taken from the store: {2}, left: {3}", "{0} в {1}: со склада забрано стопок {2}, осталось {3}", HouseKind.Display, transform.position, moved, rest));
             return true;
         }
 
@@ -819,7 +819,7 @@ namespace Zenvidex
 
         public string GetHoverName()
         {
-            return K.Display;
+            return HouseKind.Display;
         }
 
         public float GetHoverOffset()
@@ -832,7 +832,7 @@ namespace Zenvidex
             // Disabled houses, including ghosts, show no hover text.
             if (!enabled || _nview == null || !_nview.IsValid()) return "";
             string creator = _nview.GetZDO().GetString(CreatorNameKey, "");
-            Kind kind = K;
+            Kind kind = HouseKind;
             string text = kind.Display
                 + (creator != "" ? L.F("\nBuilt by: {0}", "\nПостроил: {0}", creator) : "")
                 + L.F("\n{0} outside: {1}/{2}", "\n{0} снаружи: {1}/{2}", kind.GenPl, AliveMembers(false).Count, Capacity)

@@ -231,20 +231,20 @@ namespace Zenvidex
         /// speech is off; a default line of the other language is replaced by the current language one.</summary>
         internal static string Pick(MoonassPhrase p, bool karlan = false)
         {
-            ConfigEntry<bool> sw = karlan ? _karlanEnabled : _enabled;
+            ConfigEntry<bool> enabled = karlan ? _karlanEnabled : _enabled;
             // Unbound or switched off means silent.
-            if (sw == null || !sw.Value) return "";
+            if (enabled == null || !enabled.Value) return "";
             ConfigEntry<string> line;
             if (!(karlan ? KarlanLines : Lines).TryGetValue(p, out line) || string.IsNullOrEmpty(line.Value)) return "";
             string text = line.Value;
-            Dictionary<MoonassPhrase, string[]> def = karlan ? KarlanDefaults : Defaults;
+            Dictionary<MoonassPhrase, string[]> defaults = karlan ? KarlanDefaults : Defaults;
             // Реплика по умолчанию другого языка — берётся вариант текущего языка.
             // / Default line of another language, use the current language variant.
-            string[] d;
-            if (def.TryGetValue(p, out d))
+            string[] pair;
+            if (defaults.TryGetValue(p, out pair))
             {
-                string current = L.Russian ? d[1] : d[0];
-                string other = L.Russian ? d[0] : d[1];
+                string current = L.Russian ? pair[1] : pair[0];
+                string other = L.Russian ? pair[0] : pair[1];
                 // Only an exact match is swapped. If the game was set up in English and is now
                 // Russian, the stored English default becomes the Russian one, but an edited line
                 // stays as written.

@@ -101,13 +101,13 @@ namespace Zenvidex
             string[] p = s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (p.Length < 8) return false;
             if (!int.TryParse(p[0], out int kindNum) || kindNum < 0 || kindNum > 4) return false;
-            if (!F(p[2], out float x) || !F(p[3], out float y) || !F(p[4], out float z)) return false;
+            if (!TryParseFloat(p[2], out float x) || !TryParseFloat(p[3], out float y) || !TryParseFloat(p[4], out float z)) return false;
             if (!int.TryParse(p[5], out int condNum) || condNum < 0 || condNum > 4) return false;
             // An unreadable count falls back to 10. Any count is then clamped to 0..9999.
             if (!int.TryParse(p[7], out int cnt)) cnt = 10;
             float rad = 0f;
             // An unreadable radius gives 0, which makes an ordinary point rather than an area.
-            if (p.Length > 9 && !F(p[9], out rad)) rad = 0f;
+            if (p.Length > 9 && !TryParseFloat(p[9], out rad)) rad = 0f;
             cell = new ChainCell
             {
                 Kind = (CellKind)kindNum, Source = p[1] == "s",
@@ -180,13 +180,13 @@ namespace Zenvidex
             foreach (ChainTask t in tasks)
             {
                 // One task: "source;guard;item>destination;item>destination"
-                var def = new System.Text.StringBuilder();
-                def.Append(FormatCell(t.Src)).Append(';').Append(FormatCell(t.Guard));
+                var taskText = new System.Text.StringBuilder();
+                taskText.Append(FormatCell(t.Src)).Append(';').Append(FormatCell(t.Guard));
                 foreach (ChainRoute r in t.Routes)
-                    def.Append(';').Append(Dash(r.Item)).Append('>').Append(FormatCell(r.Dst));
+                    taskText.Append(';').Append(Dash(r.Item)).Append('>').Append(FormatCell(r.Dst));
                 // '#' goes only between tasks, so an empty list formats to "".
                 if (sb.Length > 0) sb.Append('#');
-                sb.Append(def.ToString());
+                sb.Append(taskText.ToString());
             }
             return sb.ToString();
         }
@@ -292,7 +292,7 @@ namespace Zenvidex
         private static string Dash(string s) { return string.IsNullOrEmpty(s) ? "-" : Esc(s); }
         private static string Undash(string s) { return s == "-" ? "" : Unesc(s); }
 
-        private static bool F(string s, out float f)
+        private static bool TryParseFloat(string s, out float f)
         {
             // The invariant culture matches FormatCell, so "1.5" parses the same on locales that
             // use a decimal comma.

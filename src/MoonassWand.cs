@@ -68,22 +68,22 @@ namespace Zenvidex
                 ZenvidexPlugin.Log.LogError(L.F("Moon Wand: could not clone {0}", "Лунный жезл: не удалось клонировать {0}", model));
                 return;
             }
-            var sh = item.ItemDrop.m_itemData.m_shared;
+            var shared = item.ItemDrop.m_itemData.m_shared;
             // Removing the build piece table stops the clone from opening the model's build menu
             // when it is equipped.
-            sh.m_buildPieces = null;
-            sh.m_damages = default; // the wand deals no damage
+            shared.m_buildPieces = null;
+            shared.m_damages = default; // the wand deals no damage
             // A modifier of 0 means holding the wand does not slow the player.
-            sh.m_movementModifier = 0f;
-            sh.m_equipStatusEffect = null;
+            shared.m_movementModifier = 0f;
+            shared.m_equipStatusEffect = null;
             // The wand icon gets a rounded background in the configured colour.
-            if (!Jotunn.Managers.GUIManager.IsHeadless() && sh.m_icons != null && sh.m_icons.Length > 0)
+            if (!Jotunn.Managers.GUIManager.IsHeadless() && shared.m_icons != null && shared.m_icons.Length > 0)
             {
                 // The headless check skips the texture work on servers without a GPU. Only the
                 // first icon is recoloured, and it replaces the whole icon array. If recolouring
                 // fails, the original icons stay.
-                var ic = IconWithBackground(sh.m_icons[0], ZenvidexPlugin.ParseVec(ZenvidexPlugin.WandIconColor.Value));
-                if (ic != null) { sh.m_icons = new[] { ic }; }
+                var icon = IconWithBackground(shared.m_icons[0], ZenvidexPlugin.ParseVec(ZenvidexPlugin.WandIconColor.Value));
+                if (icon != null) { shared.m_icons = new[] { icon }; }
             }
 
             ItemManager.Instance.AddItem(item);
@@ -119,10 +119,10 @@ namespace Zenvidex
                 // be restored now. The finally block restores it again in case an exception fired
                 // before this point.
                 RenderTexture.active = prev;
-                var icon = read.GetPixels();
+                var pixels = read.GetPixels();
                 // Config values outside 0..1 are clamped, so a value like (2, 0.5, -1) becomes (1,
                 // 0.5, 0).
-                var coreC = new Color(Mathf.Clamp01(rgb.x), Mathf.Clamp01(rgb.y), Mathf.Clamp01(rgb.z), 1f);
+                var baseColor = new Color(Mathf.Clamp01(rgb.x), Mathf.Clamp01(rgb.y), Mathf.Clamp01(rgb.z), 1f);
                 for (int yy = 0; yy < h; yy++)
                 {
                     for (int xx = 0; xx < w; xx++)
@@ -138,27 +138,27 @@ namespace Zenvidex
                             + Mathf.Min(Mathf.Max(qx, qy), 0f) - 0.28f;
                         // sd is in half-icon units, so multiplying by w*0.5 turns it into pixels.
                         // That gives a fade about one pixel wide at the edge, and 0.9 caps the
-                        // background's opacity. At the centre, 0.5 + 0.94*w/2 clamps to 1, so op =
+                        // background's opacity. At the centre, 0.5 + 0.94*w/2 clamps to 1, so alpha =
                         // 0.9.
-                        float op = Mathf.Clamp01(0.5f - sd * w * 0.5f) * 0.9f;
+                        float alpha = Mathf.Clamp01(0.5f - sd * w * 0.5f) * 0.9f;
                         // Brightness falls from 1.25 at the centre to 0.7 at distance 1 from it,
                         // and stays 0.7 out in the corners.
                         float lum = 1.25f - 0.55f * Mathf.Clamp01(new Vector2(nx, ny).magnitude);
-                        var bg = new Color(coreC.r * lum, coreC.g * lum, coreC.b * lum, op);
-                        var tool = icon[yy * w + xx];
+                        var bg = new Color(baseColor.r * lum, baseColor.g * lum, baseColor.b * lum, alpha);
+                        var tool = pixels[yy * w + xx];
                         // the background behind the tool, the "over" formula
                         float oa = tool.a + bg.a * (1f - tool.a);
                         // The result is stored with straight alpha, so the summed premultiplied
                         // colour is divided by the combined alpha. Where both layers are fully
                         // transparent (oa = 0), the pixel stays clear and no division by zero
                         // happens.
-                        icon[yy * w + xx] = oa <= 0f ? new Color(0f, 0f, 0f, 0f) : new Color(
+                        pixels[yy * w + xx] = oa <= 0f ? new Color(0f, 0f, 0f, 0f) : new Color(
                             (tool.r * tool.a + bg.r * bg.a * (1f - tool.a)) / oa,
                             (tool.g * tool.a + bg.g * bg.a * (1f - tool.a)) / oa,
                             (tool.b * tool.a + bg.b * bg.a * (1f - tool.a)) / oa, oa);
                     }
                 }
-                read.SetPixels(icon);
+                read.SetPixels(pixels);
                 read.Apply();
                 read.name = "MoonassWandIcon";
                 // The new sprite covers the whole new texture, is centred and keeps the source's
@@ -173,11 +173,11 @@ namespace Zenvidex
             finally { RenderTexture.active = prev; if (tmp != null) { RenderTexture.ReleaseTemporary(tmp); } }
         }
 
-        public static bool IsWand(ItemDrop.ItemData i)
+        public static bool IsWand(ItemDrop.ItemData item)
         {
             // && binds tighter than ||, so an item counts as the wand if its drop prefab has the
             // wand's prefab name, or, failing that, if its shared name equals DisplayName.
-            return i != null && (i.m_dropPrefab != null && i.m_dropPrefab.name == PrefabName || i.m_shared.m_name == DisplayName);
+            return item != null && (item.m_dropPrefab != null && item.m_dropPrefab.name == PrefabName || item.m_shared.m_name == DisplayName);
         }
 
         public static bool HasWandEquipped(Humanoid h)
@@ -212,7 +212,7 @@ namespace Zenvidex
         /// How many rings and lines have been handed out since the last Begin. End hides every
         /// pooled renderer past these counts.
         /// </summary>
-        int _used, _linesUsed;
+        int _ringsUsed, _linesUsed;
         UnityEngine.Material _mat;
         /// <summary>
         /// Set once when the shader is missing. After that, every Draw and DrawLine returns at once
@@ -226,7 +226,7 @@ namespace Zenvidex
         /// A frame's drawing must go Begin, then any number of Draw and DrawLine calls, then End.
         /// Anything not redrawn in between is hidden by End.
         /// </summary>
-        public void Begin() { _used = 0; _linesUsed = 0; }
+        public void Begin() { _ringsUsed = 0; _linesUsed = 0; }
         // a straight line from a to b in world space, coloured from..to
         public void DrawLine(Vector3 a, Vector3 b, Color from, Color to)
         {
@@ -269,7 +269,7 @@ namespace Zenvidex
         }
 
         /// <summary>
-        /// Draws the ring in pool slot _used. The colour and width are set on every call, but the
+        /// Draws the ring in pool slot _ringsUsed. The colour and width are set on every call, but the
         /// costly ground raycasts in SetPositions run only when the centre, radius or shape has
         /// changed since the last time this slot was drawn.
         /// </summary>
@@ -291,7 +291,7 @@ namespace Zenvidex
             }
             LineRenderer lr;
             // destroyed renderers (e.g. after a scene change) compare equal to null and are replaced
-            if (_used < _rings.Count && _rings[_used] != null) { lr = _rings[_used]; }
+            if (_ringsUsed < _rings.Count && _rings[_ringsUsed] != null) { lr = _rings[_ringsUsed]; }
             else
             {
                 var go = new GameObject("ring");
@@ -302,7 +302,7 @@ namespace Zenvidex
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; lr.receiveShadows = false;
                 // A NaN x makes the cached key unequal to any real key, so a new renderer always
                 // gets its points computed on first use.
-                if (_used < _rings.Count) { _rings[_used] = lr; _keys[_used] = new Vector4(float.NaN, 0, 0, 0); } else { _rings.Add(lr); _keys.Add(new Vector4(float.NaN, 0, 0, 0)); }
+                if (_ringsUsed < _rings.Count) { _rings[_ringsUsed] = lr; _keys[_ringsUsed] = new Vector4(float.NaN, 0, 0, 0); } else { _rings.Add(lr); _keys.Add(new Vector4(float.NaN, 0, 0, 0)); }
             }
             lr.startColor = col; lr.endColor = col;
             // Width is 0.05 + 0.004 per unit of radius, kept within 0.05..0.25. For example, r =
@@ -313,9 +313,9 @@ namespace Zenvidex
             var key = new Vector4(c.x, c.y, c.z, square ? -r : r);
             // Slots are reused in call order, so the cache helps only when the caller draws the
             // same rings in the same order each frame.
-            if (_keys[_used] != key) { SetPositions(lr, c, r, square); _keys[_used] = key; }
+            if (_keys[_ringsUsed] != key) { SetPositions(lr, c, r, square); _keys[_ringsUsed] = key; }
             if (!lr.gameObject.activeSelf) { lr.gameObject.SetActive(true); }
-            _used++;
+            _ringsUsed++;
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace Zenvidex
 
         void EndRings()
         {
-            for (int i = _used; i < _rings.Count; i++)
+            for (int i = _ringsUsed; i < _rings.Count; i++)
             {
                 if (_rings[i] != null && _rings[i].gameObject.activeSelf) { _rings[i].gameObject.SetActive(false); }
             }
@@ -419,18 +419,18 @@ namespace Zenvidex
         }
     }
 
-    // Hovering the mouse over an entry of the radius dropdown: Code holds the
-    // index of the entry under the cursor.
+    // Hovering the mouse over a zone cell's mode dropdown: HoveredCode holds the
+    // Ref.Code of the cell under the cursor.
     internal class RadiusHover : UnityEngine.MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
     {
-        public int Index;
-        public static int Code = -1; // the radius under the cursor, -1 = none
-        public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData e) { Code = Index; }
+        public int CellCode;
+        public static int HoveredCode = -1; // the cell under the cursor, -1 = none
+        public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData e) { HoveredCode = CellCode; }
         /// <summary>
-        /// The pointer can enter the next entry before leaving the previous one. Resetting only
-        /// when Code still holds this entry's index keeps the newer entry's value.
+        /// The pointer can enter the next dropdown before leaving the previous one. Resetting only
+        /// when HoveredCode still holds this cell's code keeps the newer cell's value.
         /// </summary>
-        public void OnPointerExit(UnityEngine.EventSystems.PointerEventData e) { if (Code == Index) { Code = -1; } }
+        public void OnPointerExit(UnityEngine.EventSystems.PointerEventData e) { if (HoveredCode == CellCode) { HoveredCode = -1; } }
     }
 
     // Put on a dropdown: receives the index of the entry that was right-clicked.
@@ -462,13 +462,13 @@ namespace Zenvidex
             // does nothing.
             LastFrame = UnityEngine.Time.frameCount;
             if (Direct != null) { Direct(); return; }
-            var d = GetComponentInParent<DropdownRightClick>();
-            if (d == null || d.OnRight == null) { return; }
+            var rightClick = GetComponentInParent<DropdownRightClick>();
+            if (rightClick == null || rightClick.OnRight == null) { return; }
             // The index is read before Hide, which takes the dropdown's item list down.
             int i = EntryIndex();
-            var dd = GetComponentInParent<UnityEngine.UI.Dropdown>();
-            if (dd != null) { dd.Hide(); }
-            d.OnRight(i);
+            var dropdown = GetComponentInParent<UnityEngine.UI.Dropdown>();
+            if (dropdown != null) { dropdown.Hide(); }
+            rightClick.OnRight(i);
         }
 
         int EntryIndex()
@@ -476,11 +476,11 @@ namespace Zenvidex
             string n = gameObject.name;
             if (n.StartsWith("Item "))
             {
-                int col = n.IndexOf(':'), rest;
+                int colon = n.IndexOf(':'), index;
                 // The name format "Item N: text" is what Unity's Dropdown gives its entries. For
                 // "Item 3: Oak", the colon sits at 6, so "3" is parsed and the result is 3.
                 // Without a colon, as in "Item 7", everything after the prefix is parsed.
-                if (int.TryParse((col > 5 ? n.Substring(5, col - 5) : n.Substring(5)).Trim(), out rest)) { return rest; }
+                if (int.TryParse((colon > 5 ? n.Substring(5, colon - 5) : n.Substring(5)).Trim(), out index)) { return index; }
             }
             // If the name does not parse, the sibling position minus one is used, skipping the
             // first child.

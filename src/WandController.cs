@@ -165,7 +165,7 @@ namespace Zenvidex {
         /// The house kind the ghost shows; PlacingUpdate reads its cost, scale and placement from
         /// it.
         /// </summary>
-        private MoonassHouse.Kind _placeKind = MoonassHouse.Moonass;
+        private MoonassHouse.Kind _placeKind = MoonassHouse.MoonassKind;
         /// <summary>
         /// Preview object that follows the aim while placing. It is hidden while there is no valid
         /// point, and StopPlacing destroys it.
@@ -777,7 +777,7 @@ namespace Zenvidex {
             _panel = null;
             _view = View.None;
             _rebuild = false;
-            RadiusHover.Code = -1;
+            RadiusHover.HoveredCode = -1;
             RightClickItem.Over = 0;
             GUIManager.BlockInput(false);
             _ignoreClicksUntil = Time.frameCount + 3;
@@ -1044,7 +1044,7 @@ namespace Zenvidex {
             // The hover code uses Ref.Code's format: code 103 gives task 103 % 100 = 3 and slot
             // 103 / 100 - 2 = -1, the source. -1 means nothing is hovered, and CloseWindow sets
             // it.
-            int code = RadiusHover.Code;
+            int code = RadiusHover.HoveredCode;
             if (code < 0) {
                 return;
             }
@@ -1231,7 +1231,7 @@ namespace Zenvidex {
             Dropdown dd = AddDropdown(gm, TypeOptions(src), TypeIndex(c, src), new Vector2(ColModeX, y), ColModeW, RowH, 15,
                 i => SetType(r, i));
             if (dd != null) {
-                dd.gameObject.AddComponent<RadiusHover>().Index = r.Code;
+                dd.gameObject.AddComponent<RadiusHover>().CellCode = r.Code;
             }
             if (!c.IsArea) {
                 return;
@@ -1239,7 +1239,7 @@ namespace Zenvidex {
             Dropdown sd = AddDropdown(gm, ShapeOptions(), c.Square ? 1 : 0, new Vector2(ColShapeX, y), ColShapeW, RowH, 15,
                 i => SetShape(r, i));
             if (sd != null) {
-                sd.gameObject.AddComponent<RadiusHover>().Index = r.Code;
+                sd.gameObject.AddComponent<RadiusHover>().CellCode = r.Code;
             }
         }
 
@@ -2438,7 +2438,7 @@ namespace Zenvidex {
             AddButton(gm, L.T("Build a Moonass House", "Построить дом Лунопопиков"), new Vector2(0f, -285f), 380f, 50f, () => {
                 Player p = Player.m_localPlayer;
                 if (p != null) {
-                    StartPlacing(p, MoonassHouse.Moonass);
+                    StartPlacing(p, MoonassHouse.MoonassKind);
                 }
             });
             AddButton(gm, L.T("Build a Karlan House", "Построить дом Карланов"), new Vector2(0f, -345f), 380f, 50f, () => {

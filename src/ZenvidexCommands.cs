@@ -190,10 +190,10 @@ namespace Zenvidex
                 return;
             }
 
-            var v = new List<float>();
+            var values = new List<float>();
             // Values start at args[1]. At most five are read (R, G, B, range, intensity); the rest
             // are ignored unparsed.
-            for (var i = 1; i < args.Length && v.Count < 5; i++)
+            for (var i = 1; i < args.Length && values.Count < 5; i++)
             {
                 float x;
                 if (!float.TryParse(args[i].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out x))
@@ -201,19 +201,19 @@ namespace Zenvidex
                     Print(L.T("Not a number: ", "Не число: ") + args[i] + L.T(". Example: moonass_glow Thistle 0.45 0.75 1 6 1.5", ". Пример: moonass_glow Thistle 0.45 0.75 1 6 1.5"));
                     return;
                 }
-                v.Add(x);
+                values.Add(x);
             }
-            if (v.Count < 3)
+            if (values.Count < 3)
             {
                 Print(L.T("At least 3 color numbers are needed: R G B from 0 to 1. Example: moonass_glow Thistle 1 0.5 0.8", "Нужно хотя бы 3 числа цвета: R G B от 0 до 1. Пример: moonass_glow Thistle 1 0.5 0.8"));
                 return;
             }
             // Color channels clamp to 0..1, so 1.4 becomes 1. Range clamps to 0.5..30 and
             // intensity to 0..8, so a range of 50 becomes 30.
-            v[0] = Mathf.Clamp01(v[0]); v[1] = Mathf.Clamp01(v[1]); v[2] = Mathf.Clamp01(v[2]);
-            if (v.Count >= 4) v[3] = Mathf.Clamp(v[3], 0.5f, 30f);
-            if (v.Count >= 5) v[4] = Mathf.Clamp(v[4], 0f, 8f);
-            table[item] = v;
+            values[0] = Mathf.Clamp01(values[0]); values[1] = Mathf.Clamp01(values[1]); values[2] = Mathf.Clamp01(values[2]);
+            if (values.Count >= 4) values[3] = Mathf.Clamp(values[3], 0.5f, 30f);
+            if (values.Count >= 5) values[4] = Mathf.Clamp(values[4], 0f, 8f);
+            table[item] = values;
             ZenvidexPlugin.SaveGlowTable(table);
             Show(item);
         }
@@ -428,30 +428,30 @@ namespace Zenvidex
             if (player == null) return;
             // moonass_spawn karlan — призвать Карлана рядом; любое другое — Лунопопика.
             var karlan = args.Length > 0 && args[0].ToLowerInvariant() == "karlan";
-            var name = karlan ? "Karlan" : "Moonass";
+            var name = karlan ? ZenvidexPlugin.KarlanPrefabName : ZenvidexPlugin.PrefabName;
 
             var zns = ZNetScene.instance;
             var prefab = zns != null ? zns.GetPrefab(name) : null;
             // The Jotunn registry is checked separately, since a prefab may be known to Jotunn but
             // missing from ZNetScene.
-            var obj = PrefabManager.Instance.GetPrefab(name);
+            var jotunnPrefab = PrefabManager.Instance.GetPrefab(name);
             Report(L.T("ZNetScene found: ", "ZNetScene найден: ") + (zns != null));
             Report(L.T("Prefab in ZNetScene: ", "Префаб в ZNetScene: ") + (prefab != null));
-            Report(L.T("Prefab in Jotunn: ", "Префаб в Jotunn: ") + (obj != null));
-            if (obj != null)
+            Report(L.T("Prefab in Jotunn: ", "Префаб в Jotunn: ") + (jotunnPrefab != null));
+            if (jotunnPrefab != null)
             {
-                Report("  ZNetView: " + (obj.GetComponent<ZNetView>() != null));
-                Report("  Character: " + (obj.GetComponent<Character>() != null));
-                Report("  MonsterAI: " + (obj.GetComponent<MonsterAI>() != null));
-                Report("  MoonassWorker: " + (obj.GetComponent<MoonassWorker>() != null));
-                Report("  activeSelf: " + obj.activeSelf);
+                Report("  ZNetView: " + (jotunnPrefab.GetComponent<ZNetView>() != null));
+                Report("  Character: " + (jotunnPrefab.GetComponent<Character>() != null));
+                Report("  MonsterAI: " + (jotunnPrefab.GetComponent<MonsterAI>() != null));
+                Report("  MoonassWorker: " + (jotunnPrefab.GetComponent<MoonassWorker>() != null));
+                Report("  activeSelf: " + jotunnPrefab.activeSelf);
                 Report("  hash: " + StableHash(name));
             }
             var greyling = zns != null ? zns.GetPrefab("Greyling") : null;
             Report(L.T("Greyling in ZNetScene: ", "Greyling в ZNetScene: ") + (greyling != null));
 
             // Если префаба нет в ZNetScene, вносим его вручную и снова запрашиваем.
-            if (prefab == null && obj != null && zns != null)
+            if (prefab == null && jotunnPrefab != null && zns != null)
             {
                 // m_namedPrefabs is private, so it is reached by reflection. The cast gives null
                 // if the field is missing or has another type, and that case is only reported.
@@ -460,7 +460,7 @@ namespace Zenvidex
                 {
                     // Stored under the name's hash, so that GetPrefab(name) can return the Jotunn
                     // prefab afterwards.
-                    map[StableHash(name)] = obj;
+                    map[StableHash(name)] = jotunnPrefab;
                     prefab = zns.GetPrefab(name);
                     Report(L.T("Added to ZNetScene by hand: ", "Внесён в ZNetScene вручную: ") + (prefab != null));
                 }

@@ -84,22 +84,22 @@ namespace Zenvidex
         {
             Log = Logger;
             L.Bind(Config);
-            var lk = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            var adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
             ChainMaxCells = Config.Bind("Chain", "Max cells", 20,
                 new ConfigDescription(L.T("The largest number of tasks in the chain of one worker (the \"+ Task\" button in the chain window).",
-                    "Наибольшее число задач в цепочке одного работника (в окне цепочки кнопка «+ Задача»)."), new AcceptableValueRange<int>(2, 20), lk));
+                    "Наибольшее число задач в цепочке одного работника (в окне цепочки кнопка «+ Задача»)."), new AcceptableValueRange<int>(2, 20), adminOnly));
             MinStationSpace = Config.Bind("Chain", "Min station space", 1,
                 new ConfigDescription(L.T(
                     "Destination station: the worker does not go for cargo until the station has this many free places (for ore or fuel). 1 = carries at once, even a single piece. More = fewer trips, but bigger loads.",
                     "Станок-приёмник: работник не идёт за грузом, пока в станке не освободится столько мест (руды или топлива). 1 — носит сразу, даже по одной штуке. Больше — реже ходит, но носит помногу."),
-                    new AcceptableValueRange<int>(1, 20), lk));
+                    new AcceptableValueRange<int>(1, 20), adminOnly));
             ChainMaxRadius = Config.Bind("Chain", "Max radius", 30,
                 new ConfigDescription(L.T("The largest radius of a zone (all chests, stations or bushes around the point you picked with the wand), m.",
-                    "Наибольший радиус зоны (все сундуки, станки или кусты вокруг точки, которую вы указали жезлом), м."), new AcceptableValueRange<int>(5, 50), lk));
+                    "Наибольший радиус зоны (все сундуки, станки или кусты вокруг точки, которую вы указали жезлом), м."), new AcceptableValueRange<int>(5, 50), adminOnly));
             MoonassSpeech.Bind(Config);
             StationRadius = Config.Bind("General", "Station output radius", 2f,
                 new ConfigDescription(L.T("Source station: the radius around the output point where the worker picks up finished items from the ground, m.",
-                    "Станок-источник: радиус вокруг точки выдачи, где работник подбирает готовое с земли, м."), new AcceptableValueRange<float>(0.5f, 5f), lk));
+                    "Станок-источник: радиус вокруг точки выдачи, где работник подбирает готовое с земли, м."), new AcceptableValueRange<float>(0.5f, 5f), adminOnly));
 
             WandModel = Config.Bind("Wand", "Model", "StaffIceShards",
                 L.T("The game staff whose model and icon the Moon Wand uses (needs a game restart): StaffIceShards (Frost Staff), StaffFireball (Staff of Embers), StaffShield (Staff of Protection), StaffSkeleton (Staff of the Dead), StaffGreenRoots (Staff of Nature).",
@@ -109,24 +109,24 @@ namespace Zenvidex
                     "Цвет плашки под иконкой жезла: R G B от 0 до 1 (нужен перезапуск игры)."));
             HouseCost = Config.Bind("House", "Cost", "Wood:10, Resin:4, Thistle:2",
                 new ConfigDescription(L.T("The cost of the Moonass House: Prefab:amount, comma-separated.",
-                    "Стоимость Дома Лунопопиков: Префаб:количество через запятую."), null, lk));
+                    "Стоимость Дома Лунопопиков: Префаб:количество через запятую."), null, adminOnly));
             HouseCapacity = Config.Bind("House", "Zenvidex per house", 6,
                 new ConfigDescription(L.T("How many Zenvidex can be summoned from one house (LMB with the wand on the house).",
-                    "Сколько Лунопопиков можно призвать из одного дома (ЛКМ жезлом на доме)."), new AcceptableValueRange<int>(1, 10), lk));
+                    "Сколько Лунопопиков можно призвать из одного дома (ЛКМ жезлом на доме)."), new AcceptableValueRange<int>(1, 10), adminOnly));
             HouseScale = Config.Bind("House", "House scale", 0.7f,
                 new ConfigDescription(L.T("The size of the Moonass House (1 = like a Greydwarf nest). Applies at once, also to houses already built.",
-                    "Размер Дома Лунопопиков (1 = как гнездо грейдворфов). Меняется сразу, у уже построенных домов тоже."), new AcceptableValueRange<float>(0.3f, 2f), lk));
+                    "Размер Дома Лунопопиков (1 = как гнездо грейдворфов). Меняется сразу, у уже построенных домов тоже."), new AcceptableValueRange<float>(0.3f, 2f), adminOnly));
             HouseScale.SettingChanged += (_, __) => MoonassHouse.ApplyScaleAll();
 
             KarlanCost = Config.Bind("KarlanHouse", "Cost", "BlackMarble:10, YggdrasilWood:10, Sap:4",
                 new ConfigDescription(L.T("The cost of the Karlan House: Prefab:amount, comma-separated. By default items that are found only in the Mistlands (black marble, Yggdrasil wood, sap).",
-                    "Стоимость Дома Карланов: Префаб:количество через запятую. По умолчанию предметы, которые добываются только в Туманных землях (чёрный мрамор, древо Иггдрасиля, сок)."), null, lk));
+                    "Стоимость Дома Карланов: Префаб:количество через запятую. По умолчанию предметы, которые добываются только в Туманных землях (чёрный мрамор, древо Иггдрасиля, сок)."), null, adminOnly));
             KarlanCapacity = Config.Bind("KarlanHouse", "Karlans per house", 6,
                 new ConfigDescription(L.T("How many Karlans can be summoned from one house (LMB with the wand on the house).",
-                    "Сколько Карланов можно призвать из одного дома (ЛКМ жезлом на доме)."), new AcceptableValueRange<int>(1, 10), lk));
+                    "Сколько Карланов можно призвать из одного дома (ЛКМ жезлом на доме)."), new AcceptableValueRange<int>(1, 10), adminOnly));
             KarlanHouseScale = Config.Bind("KarlanHouse", "House scale", 0.8f,
                 new ConfigDescription(L.T("The size of the Karlan House (1 = the size of the game model). Applies at once, also to houses already built.",
-                    "Размер Дома Карланов (1 = размер модели игры). Меняется сразу, у уже построенных домов тоже."), new AcceptableValueRange<float>(0.3f, 2f), lk));
+                    "Размер Дома Карланов (1 = размер модели игры). Меняется сразу, у уже построенных домов тоже."), new AcceptableValueRange<float>(0.3f, 2f), adminOnly));
             KarlanHouseScale.SettingChanged += (_, __) => MoonassHouse.ApplyScaleAll();
             KarlanHouseBase = Config.Bind("KarlanHouse", "Base prefab", "dverger_guardstone",
                 L.T("The game building whose model the Karlan House uses (needs a game restart). If there is none, a Greydwarf nest is used and all prefabs with the word dverger are written to the log: pick a suitable one from them.",
@@ -134,7 +134,7 @@ namespace Zenvidex
 
             KarlanScale = Config.Bind("Visual", "Karlan scale", 0.6f,
                 new ConfigDescription(L.T("The size of a Karlan (1 = like a Dverger). The item in hand shrinks together with it.",
-                    "Размер Карлана (1 = как Дверг). Предмет в руке уменьшается вместе с ним."), new AcceptableValueRange<float>(0.3f, 2f), lk));
+                    "Размер Карлана (1 = как Дверг). Предмет в руке уменьшается вместе с ним."), new AcceptableValueRange<float>(0.3f, 2f), adminOnly));
             KarlanScale.SettingChanged += (_, __) =>
             {
                 foreach (var m in UnityEngine.Object.FindObjectsByType<MoonassWorker>(FindObjectsSortMode.None)) m.ApplyScale();
@@ -144,7 +144,7 @@ namespace Zenvidex
 
             MoonassScale = Config.Bind("Visual", "Moonass scale", 0.8f,
                 new ConfigDescription(L.T("The size of a Moonass (1 = like a Greyling). The item in hand shrinks together with it.",
-                    "Размер Лунопопика (1 = как Greyling). Предмет в руке уменьшается вместе с ним."), new AcceptableValueRange<float>(0.3f, 2f), lk));
+                    "Размер Лунопопика (1 = как Greyling). Предмет в руке уменьшается вместе с ним."), new AcceptableValueRange<float>(0.3f, 2f), adminOnly));
             MoonassScale.SettingChanged += (_, __) =>
             {
                 foreach (var m in UnityEngine.Object.FindObjectsByType<MoonassWorker>(FindObjectsSortMode.None)) m.ApplyScale();
@@ -180,7 +180,7 @@ namespace Zenvidex
             GlowRange.SettingChanged += (_, __) => VisualVersion++;
             GlowIntensity.SettingChanged += (_, __) => VisualVersion++;
 
-            PrefabManager.OnVanillaPrefabsAvailable += CreateMoonass;
+            PrefabManager.OnVanillaPrefabsAvailable += CreatePrefabs;
             CommandManager.Instance.AddConsoleCommand(new SpawnCommand());
             CommandManager.Instance.AddConsoleCommand(new RemoveCommand());
             CommandManager.Instance.AddConsoleCommand(new HandsCommand());
@@ -196,9 +196,9 @@ namespace Zenvidex
                 catch (Exception ex) { Log.LogError(L.F("Patch {0} was not applied: {1}", "Патч {0} не применён: {1}", type.Name, ex.Message)); }
         }
 
-        private void CreateMoonass()
+        private void CreatePrefabs()
         {
-            PrefabManager.OnVanillaPrefabsAvailable -= CreateMoonass;
+            PrefabManager.OnVanillaPrefabsAvailable -= CreatePrefabs;
             MakeWorker(PrefabName, "Greyling", L.T(PrefabName, ""), false);
             MakeWorker(KarlanPrefabName, "Dverger", L.T(KarlanPrefabName, ""), true);
             MoonassWand.Register();
@@ -207,7 +207,7 @@ namespace Zenvidex
         }
 
         // A prefab of a tameable worker cloned from "basePrefab" (Greyling or Dverger).
-        private static void MakeWorker(string prefabName, string basePrefab, string displayName, bool dwarf)
+        private static void MakeWorker(string prefabName, string basePrefab, string displayName, bool karlan)
         {
             GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(prefabName, basePrefab);
             if (prefab == null)
@@ -226,13 +226,13 @@ namespace Zenvidex
                 m_fire = HitData.DamageModifier.Immune, m_frost = HitData.DamageModifier.Immune,
                 m_lightning = HitData.DamageModifier.Immune, m_poison = HitData.DamageModifier.Immune,
                 m_spirit = HitData.DamageModifier.Immune };
-            if (dwarf)
+            if (karlan)
             {
                 // A Dverger comes with its own gear, drops, talk and taming; a Karlan has none of that.
-                var hum = prefab.GetComponent<Humanoid>();
-                if (hum != null)
+                var humanoid = prefab.GetComponent<Humanoid>();
+                if (humanoid != null)
                     foreach (string f in new[] { "m_defaultItems", "m_randomWeapon", "m_randomArmor", "m_randomShield", "m_randomSets" })
-                        EmptyArray(hum, f);
+                        EmptyArray(humanoid, f);
                 var cut = new System.Collections.Generic.HashSet<string> { "CharacterDrop", "NpcTalk", "Tameable", "Procreation" };
                 for (int pass = 0; pass < 3; pass++) // MonoBehaviours can sit on children
                 {
@@ -303,22 +303,22 @@ namespace Zenvidex
         {
             string src = ItemGrips.Value ?? "";
             if (_gripTable != null && _gripTableSrc == src) return _gripTable;
-            var t = new Dictionary<string, Grip>(StringComparer.OrdinalIgnoreCase);
+            var table = new Dictionary<string, Grip>(StringComparer.OrdinalIgnoreCase);
             foreach (string part in src.Split(new[] { ';' }))
             {
                 int eq = part.IndexOf('=');
                 if (eq <= 0) continue;
                 string name = part.Substring(0, eq).Trim();
-                List<float> v = ParseNumbers(part.Substring(eq + 1));
-                if (name.Length == 0 || v.Count == 0) continue;
-                var g = new Grip { Scale = Mathf.Clamp(v[0], 0.05f, 5f), Offset = Vector3.zero, Rotation = Vector3.zero };
-                if (v.Count >= 4) g.Offset = new Vector3(v[1], v[2], v[3]);
-                if (v.Count >= 7) g.Rotation = new Vector3(v[4], v[5], v[6]);
-                t[name] = g;
+                List<float> numbers = ParseNumbers(part.Substring(eq + 1));
+                if (name.Length == 0 || numbers.Count == 0) continue;
+                var g = new Grip { Scale = Mathf.Clamp(numbers[0], 0.05f, 5f), Offset = Vector3.zero, Rotation = Vector3.zero };
+                if (numbers.Count >= 4) g.Offset = new Vector3(numbers[1], numbers[2], numbers[3]);
+                if (numbers.Count >= 7) g.Rotation = new Vector3(numbers[4], numbers[5], numbers[6]);
+                table[name] = g;
             }
-            _gripTable = t;
+            _gripTable = table;
             _gripTableSrc = src;
-            return t;
+            return table;
         }
 
         internal static void SaveItemGrips(Dictionary<string, Grip> table)
@@ -333,18 +333,18 @@ namespace Zenvidex
         {
             string src = GlowItems.Value ?? "";
             if (_glowTable != null && _glowTableSrc == src) return _glowTable;
-            var t = new Dictionary<string, List<float>>(StringComparer.OrdinalIgnoreCase);
+            var table = new Dictionary<string, List<float>>(StringComparer.OrdinalIgnoreCase);
             foreach (string part in src.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string p = part.Trim();
                 int eq = p.IndexOf('=');
                 string name = (eq < 0 ? p : p.Substring(0, eq)).Trim();
                 if (name.Length == 0) continue;
-                t[name] = eq < 0 ? new List<float>() : ParseNumbers(p.Substring(eq + 1));
+                table[name] = eq < 0 ? new List<float>() : ParseNumbers(p.Substring(eq + 1));
             }
-            _glowTable = t;
+            _glowTable = table;
             _glowTableSrc = src;
-            return t;
+            return table;
         }
 
         internal static void SaveGlowTable(Dictionary<string, List<float>> table)
