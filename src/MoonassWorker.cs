@@ -738,20 +738,20 @@ namespace Zenvidex
                     return 0;
                 }
                 ZDO z = _nview.GetZDO();
-                long u = z.GetLong(UidKey, 0L);
-                if (u == 0 && _nview.IsOwner())
+                long uid = z.GetLong(UidKey, 0L);
+                if (uid == 0 && _nview.IsOwner())
                 {
-                    while (u == 0)
+                    while (uid == 0)
                     {
                         // Two random ints make the 64 bits. The first is shifted into the high
                         // half, and the second is cast to uint so its sign does not spread into
                         // the high half. The loop repeats until the value is nonzero, because 0
                         // means "unset".
-                        u = ((long)UnityEngine.Random.Range(int.MinValue, int.MaxValue) << 32) ^ (uint)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+                        uid = ((long)UnityEngine.Random.Range(int.MinValue, int.MaxValue) << 32) ^ (uint)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
                     }
-                    z.Set(UidKey, u);
+                    z.Set(UidKey, uid);
                 }
-                return u;
+                return uid;
             }
         }
 
@@ -845,7 +845,7 @@ namespace Zenvidex
             _visTimer -= Time.deltaTime;
             if (_visTimer <= 0f)
             {
-                string n = Name; // владелец заодно выдаёт имя, если его ещё нет
+                _ = Name; // владелец заодно выдаёт имя, если его ещё нет
             }
             if (_visTimer > 0f)
             {
@@ -976,10 +976,9 @@ namespace Zenvidex
                 List<string> literals = new List<string>();
                 foreach (ChainRoute rt in task.Routes)
                 {
-                    ChainCell dd = rt.Dst;
                     // Only routes with a destination and an item count here, and each item is
                     // listed once.
-                    if (dd.IsSet && !string.IsNullOrEmpty(rt.Item) && !literals.Contains(rt.Item))
+                    if (rt.Dst.IsSet && !string.IsNullOrEmpty(rt.Item) && !literals.Contains(rt.Item))
                     {
                         literals.Add(rt.Item);
                     }
@@ -1430,7 +1429,7 @@ namespace Zenvidex
                 }
             }
             string held = zdo.GetString(HeldKey, "");
-            string heldName = zdo.GetString(HeldPrefabKey, "");
+            string heldPrefab = zdo.GetString(HeldPrefabKey, "");
             if (held != "")
             {
                 ItemDrop.ItemData item = Unpack(held);
@@ -1446,7 +1445,7 @@ namespace Zenvidex
                 + (carry != ""
                     ? L.F(", cargo {0} {1}", ", груз {0} {1}", carry, storeIn != null ? L.T("handed to the house (or dropped if there is no room)", "отдан в дом (или выброшен, если нет места)") : L.T("dropped", "выброшен"))
                     : "")
-                + (held != "" ? L.F(", item {0} dropped", ", предмет {0} выброшен", heldName) : ""));
+                + (held != "" ? L.F(", item {0} dropped", ", предмет {0} выброшен", heldPrefab) : ""));
             ZNetScene.instance.Destroy(gameObject);
         }
 
@@ -1467,8 +1466,8 @@ namespace Zenvidex
             // private chest with no Piece passes this check.
             if (obj is Container c && c.m_privacy == Container.PrivacySetting.Private)
             {
-                Piece pos = c.GetComponentInParent<Piece>();
-                if (pos != null && !pos.IsCreator())
+                Piece piece = c.GetComponentInParent<Piece>();
+                if (piece != null && !piece.IsCreator())
                 {
                     why = L.T("No access: this is someone else's private chest", "Нет доступа: это чужой личный сундук");
                     return false;
@@ -1533,12 +1532,12 @@ namespace Zenvidex
             bool broken = zdo.GetLong(FollowKey, 0L) == 0L && ChainBroken();
             if (broken)
             {
-                EraseBroken(_brokenCell, out int gone, out int alsoInside);
+                EraseBroken(_brokenCell, out int tasksErased, out int routesErased);
                 // Erasing saved a new chain string. Re-reading it here lets the signature check
                 // below reset progress in the same tick.
                 GetChain(); // сигнатура задач уже другая: дальше переберём пары
                 ZenvidexPlugin.Log.LogInfo(
-                    L.F("[chain] {0}: erased {1} task(s), {2} destination(s); tasks left: {3}", "[цепочка] {0}: стёрто задач {1}, приёмников {2}; осталось задач: {3}", Tag, gone, alsoInside, _tasks.Count));
+                    L.F("[chain] {0}: erased {1} task(s), {2} destination(s); tasks left: {3}", "[цепочка] {0}: стёрто задач {1}, приёмников {2}; осталось задач: {3}", Tag, tasksErased, routesErased, _tasks.Count));
             }
             // Pair indices shift whenever the chain changes, so every field that refers to a pair,
             // a destination or a pickup is reset once per new string.
@@ -2271,10 +2270,10 @@ namespace Zenvidex
                 {
                     continue; // не класть туда же, откуда взял
                 }
-                int c = DestCapacityOne(v, prefab, want, countIncoming);
-                if (c > cap)
+                int room = DestCapacityOne(v, prefab, want, countIncoming);
+                if (room > cap)
                 {
-                    cap = c;
+                    cap = room;
                     dest = v;
                     if (cap >= want)
                     {
